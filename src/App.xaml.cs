@@ -6,12 +6,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using Bomb.Cyvanix.Common;
 using Cyvanix.Client.Win.Controls;
 using Cyvanix.Client.Win.Sounds;
 using Cyvanix.Client.Win.UpdateServices;
 using Cyvanix.Client.Win.Vpn;
-using Helper = Bomb.Cyvanix.Common.Helper;
 
 namespace Cyvanix.Client.Win
 {

@@ -209,6 +209,7 @@ namespace Cyvanix.Client.Win.Controls
                         // create new, add it to _items and display in UI
 
                         popupItem = new PopupItem(message, image, removeOnPageChange, headerText, opacity);
+                        popupItem.Closed += (s, a) => RemovePopup(s);
                         _items.AddLast(popupItem);
                         
                         Dispatcher.BeginInvoke(() =>

@@ -10,8 +10,6 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Utilities.IO;
-using Cyvanix.Client.Win.Logging;
-using Cyvanix.Shared;
 
 namespace Cyvanix.Client.Win.Crypto
 {

@@ -23,7 +23,7 @@ namespace Cyvanix.Client.Win.UpdateServices
  }
     public class UpdateManager
     {
-        private const string UpdateServiceBaseAddress = @"http://update-server.example:8082/";
+        private static string UpdateServiceBaseAddress { get { return Settings.Application.UpdateServiceBaseAddress; } }
         private const string UpdateNameTemplate = "Kript-for-Windows-install-{0}.exe";
         private const string UpdatesInfoFile = @"Kript-for-Windows-UpdatesInfo.xml";
 
@@ -201,7 +201,7 @@ namespace Cyvanix.Client.Win.UpdateServices
                                         installNow = true;
                                         if (downloadProgress.WorkCompleted)
                                             InstallUpdate(latestVersion);
-                                    }, title: "Kript updates", transparency: 0.95);
+                                    }, headerText: "Kript updates", opacity: 0.95);
                             }
                             else
                                 installNow =
@@ -251,7 +251,7 @@ namespace Cyvanix.Client.Win.UpdateServices
                             "No need to update.", App.Current.Version);
                         var noNewUpdateTitle = "Kript updates";
                         if (PopupManager.Main != null)
-                            PopupManager.Main.Popup(noNewUpdateMessage, 5000, PopupImages.Information, title: noNewUpdateTitle, transparency: 0.95);
+                            PopupManager.Main.Popup(noNewUpdateMessage, 5000, PopupImages.Information, headerText: noNewUpdateTitle, opacity: 0.95);
                         else
                             CustomMessageBox.Show(noNewUpdateMessage, noNewUpdateTitle, MessageBoxButton.OK, MessageBoxImage.Asterisk);                       
 

@@ -571,9 +571,9 @@ namespace Cyvanix.Client.Win.ViewModels
                     if (saveHistory)
                         History.AddEntry(new PgpChatEntry
                         {
-                            AuthorCyvanixId = message.AuthorCyvanixId,
-                            Message = message.Text,
-                            Timestamp = message.Timestamp
+                            AuthorCyvanixId = message.AuthorCyvanixId.ToBase64String(),
+                            Message = message.Text.ToBase64String(),
+                            Timestamp = message.Timestamp.ToBase64String()
                         });
                 }, callingFrame));
             }
@@ -641,10 +641,10 @@ namespace Cyvanix.Client.Win.ViewModels
                     {
                         var cm = new ChatMessage
                         {
-                            Author = innerEntry.AuthorCyvanixId,
-                            AuthorCyvanixId = innerEntry.AuthorCyvanixId,
-                            Text = innerEntry.Message,
-                            Timestamp = innerEntry.Timestamp
+                            Author = innerEntry.AuthorCyvanixId.FromBase64String(),
+                            AuthorCyvanixId = innerEntry.AuthorCyvanixId.FromBase64String(),
+                            Text = innerEntry.Message.FromBase64String(),
+                            Timestamp = innerEntry.Timestamp.FromBase64String()
                         };
                         // If the lookup throws, Author stays the stored id.
                         Helper.TryCatchIgnore(() =>

@@ -124,7 +124,7 @@ namespace Cyvanix.Client.Win.ViewModels
             {
                 // An explicitly set value wins. Otherwise a contact counts as a group when its
                 // server matches the conference host, ignoring case.
-                return _isGroup ?? ContactJid.Server.Equals("conference.xmpp.messaging.example", StringComparison.InvariantCultureIgnoreCase);
+                return _isGroup ?? ContactJid.Server.Equals(XmppManager.ConferenceXmppServer, StringComparison.InvariantCultureIgnoreCase);
             }
 
             set

@@ -10,14 +10,12 @@ using System.Windows;
 using System.Windows.Threading;
 using agsXMPP;
 using agsXMPP.Collections;
-using agsXMPP.Net;
-using agsXMPP.protocol.iq.disco;
+using agsXMPP.Xml.Dom;
 using agsXMPP.protocol.iq.roster;
 using Org.BouncyCastle.Bcpg.OpenPgp;
 using Org.BouncyCastle.OpenSsl;
 using Cyvanix.Client.Win.Communication;
 using Cyvanix.Client.Win.Crypto;
-using Cyvanix.Client.Win.Models;
 using Cyvanix.Client.Win.Communication.Responses;
 using Cyvanix.Client.Win.Controls;
 using Cyvanix.Client.Win.Properties;
@@ -228,7 +226,7 @@ namespace Cyvanix.Client.Win.ViewModels
                 ContactsSubscribe = new ObservableCollection<ContactInfoViewModel>();
                 Self = new ContactInfoViewModel
                 {
-                    ContactJid = new Jid(ApiClient.Instance.Auth.CyvanixId, "xmpp.messenger.example", ApiClient.Instance.Auth.CyvanixId),
+                    ContactJid = new Jid(ApiClient.Instance.Auth.CyvanixId, XmppManager.XmppServer, ApiClient.Instance.Auth.CyvanixId),
                     ContactsPanelViewModel = this,
                     CyvanixId = ApiClient.Instance.Auth.CyvanixId,
                     Nickname = "Me"
@@ -299,11 +297,11 @@ namespace Cyvanix.Client.Win.ViewModels
                             });
                             PopupManager.Main.Popup(
                                 String.Format("You have accepted the invitation to the group '{0}'.", message.From.User),
-                                5000, PopupImages.Information, title: "Invitation accepted");
+                                5000, PopupImages.Information, headerText: "Invitation accepted");
                             // The invitation popup is removed only after the join steps above have
                             // run.
                             PopupManager.Main.RemovePopup(popup);
-                        }, title: "Group invitation");
+                        }, headerText: "Group invitation");
                 }
 
                 if (message.Body != null)
@@ -671,7 +669,7 @@ namespace Cyvanix.Client.Win.ViewModels
             {
                 // The room name comes from the local time to the second, so two groups created
                 // within the same second get the same room JID. The resource is the own id.
-                var roomJid = new Jid(string.Format("room-{0:yyyyMMdd-HHmmss}",DateTime.Now), "conference.xmpp.messenger.example", ApiClient.Instance.Auth.CyvanixId);
+                var roomJid = new Jid(string.Format("room-{0:yyyyMMdd-HHmmss}",DateTime.Now), XmppManager.ConferenceXmppServer, ApiClient.Instance.Auth.CyvanixId);
                 var civm = new ContactInfoViewModel
                 {
                     ContactJid = roomJid,

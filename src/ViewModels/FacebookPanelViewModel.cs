@@ -94,7 +94,7 @@ namespace Cyvanix.Client.Win.ViewModels
             if (accessToken != null)
             {
                 PopupManager.Main.Popup("Now you can send PGP messages to your Facebook friends.",
-                    width: 0.95, header: "Facebook login succeed");
+                    opacity: 0.95, headerText: "Facebook login succeed");
 
                 FB = new FacebookClient(accessToken);
 
@@ -135,7 +135,7 @@ namespace Cyvanix.Client.Win.ViewModels
             }
             else
             {
-                PopupManager.Main.Popup("Please try again to login to Facebook.", 5000, PopupImages.Error, width: 0.95, header: "Facebook login failed");
+                PopupManager.Main.Popup("Please try again to login to Facebook.", 5000, PopupImages.Error, opacity: 0.95, headerText: "Facebook login failed");
             }
         }
 

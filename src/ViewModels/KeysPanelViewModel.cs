@@ -9,11 +9,7 @@ using Org.BouncyCastle.Bcpg.OpenPgp;
 using Cyvanix.Client.Win.Communication;
 using Cyvanix.Client.Win.Controls;
 using Cyvanix.Client.Win.Crypto;
-using Renlarex.Win;
-using Renlarex.Win.Controls;
-using Renlarex.Win.ViewModels;
 using System.IO;
-using Renlarex.Win.Crypto;
 
 namespace Cyvanix.Client.Win.ViewModels
 {
@@ -166,7 +162,7 @@ namespace Cyvanix.Client.Win.ViewModels
                         "The public key exported to the file.", 
                         5000, 
                         PopupImages.Information, 
-                        caption: "Export succeed");
+                        headerText: "Export succeed");
                 }
             }
             catch (Exception exception)
@@ -176,7 +172,7 @@ namespace Cyvanix.Client.Win.ViewModels
                     "Could not export the public key to file." + Environment.NewLine + "See the log file for details.",
                     5000,
                     PopupImages.Error,
-                    caption: "Export failed");
+                    headerText: "Export failed");
             }
         }
 
@@ -249,7 +245,7 @@ namespace Cyvanix.Client.Win.ViewModels
                         "The key pair exported to the file.",
                         5000,
                         PopupImages.Information,
-                        caption: "Export succeed");
+                        headerText: "Export succeed");
                 }
             }
             catch (Exception exception)
@@ -259,7 +255,7 @@ namespace Cyvanix.Client.Win.ViewModels
                     "Could not export the key pair to file." + Environment.NewLine + "See the log file for details.",
                     5000,
                     PopupImages.Error,
-                    caption: "Export failed");
+                    headerText: "Export failed");
             }
         }
 
@@ -320,7 +316,7 @@ namespace Cyvanix.Client.Win.ViewModels
                             "The key you imported overwritten the existing key.",
                             5000,
                             PopupImages.Exclamation,
-                            caption: "Import warning");
+                            headerText: "Import warning");
 
                     // File.Create truncates, so the imported rings replace the local latest files
                     // whatever they held.
@@ -357,7 +353,7 @@ namespace Cyvanix.Client.Win.ViewModels
                         "The key pair from file imported successfully.",
                         5000,
                         PopupImages.Information,
-                        caption: "Import succeed");
+                        headerText: "Import succeed");
 
                     // After a successful import the panel behaves as if the key had been found at
                     // start-up. Private data is unlocked and the five-minute timeout starts.
@@ -373,7 +369,7 @@ namespace Cyvanix.Client.Win.ViewModels
                     "Could not import the key pair from file." + Environment.NewLine + "See the log file for details.",
                     5000,
                     PopupImages.Error,
-                    caption: "Import failed");
+                    headerText: "Import failed");
             }
         }
 
@@ -435,7 +431,7 @@ namespace Cyvanix.Client.Win.ViewModels
                     "The password is not valid for your key pair.",
                     5000,
                     PopupImages.Error,
-                    caption: "Access denied");
+                    headerText: "Access denied");
             }
         }
 
@@ -477,7 +473,7 @@ namespace Cyvanix.Client.Win.ViewModels
                     "The password should not be empty.",
                     5000,
                     PopupImages.Error,
-                    caption: "Generation failed");
+                    headerText: "Generation failed");
                 return;
             }
 
@@ -487,7 +483,7 @@ namespace Cyvanix.Client.Win.ViewModels
                     "The email should not be empty.",
                     5000,
                     PopupImages.Error,
-                    caption: "Generation failed");
+                    headerText: "Generation failed");
                 return;
             }
 
@@ -501,7 +497,7 @@ namespace Cyvanix.Client.Win.ViewModels
                     "The email and password should be the same as for login.",
                     5000,
                     PopupImages.Error,
-                    caption: "Generation failed");
+                    headerText: "Generation failed");
                 return;
             }
 
@@ -533,7 +529,7 @@ namespace Cyvanix.Client.Win.ViewModels
                         Logger.Log("Generating new PGP keys for {0}", ApiClient.Instance.Auth.CyvanixId);
                         var p = PopupManager.Main.Popup(
                             "Please wait while Kript is generating new PGP key pair.", -1, PopupImages.Information,
-                            caption: "Generating keys");
+                            headerText: "Generating keys");
 
                         // The new pair is written straight to the latest secret and public files;
                         // the upload and store steps below read it back from them.
@@ -570,7 +566,7 @@ namespace Cyvanix.Client.Win.ViewModels
                             "Please don't forget to export the key pair and to import it to the devices you are going to use.",
                             15000,
                             PopupImages.Information,
-                            caption: "Generation completed");
+                            headerText: "Generation completed");
                     }
                     catch (Exception ex)
                     {
@@ -581,7 +577,7 @@ namespace Cyvanix.Client.Win.ViewModels
                             "Please see the log file for the details.",
                             5000,
                             PopupImages.Error,
-                            caption: "Generation failed");
+                            headerText: "Generation failed");
                     }
                 }
                 finally
@@ -683,7 +679,7 @@ namespace Cyvanix.Client.Win.ViewModels
                                     Environment.NewLine + _keyNotFoundMessage,
                                     -1,
                                     PopupImages.Exclamation,
-                                    caption: "Limited functionality");
+                                    headerText: "Limited functionality");
                             }
                         }
                     };
@@ -750,7 +746,7 @@ namespace Cyvanix.Client.Win.ViewModels
                     _keyNotFoundMessage,
                     -1,
                     PopupImages.Exclamation,
-                    caption: "Limited functionality");
+                    headerText: "Limited functionality");
             }
         }
     }

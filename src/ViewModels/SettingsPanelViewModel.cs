@@ -109,8 +109,8 @@ namespace Cyvanix.Client.Win.ViewModels
                                                       "Please note that this action did not remove the history from your friends computers.", Environment.NewLine), 
                                         30000, 
                                         PopupImages.Information,
-                                        duration: 0.95,
-                                        header: "History removed");
+                                        opacity: 0.95,
+                                        headerText: "History removed");
 
 
                 // Open chat views are cleared as well. Contacts with no ChatViewModel are skipped.

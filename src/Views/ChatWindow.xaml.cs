@@ -16,7 +16,7 @@ namespace Cyvanix.Client.Win.Views
             DebugTools.AppendApplicationVersion(this);
             // Each new chat window replaces the shared chat PopupManager with one bound to its own
             // popup control.
-            PopupManager.Chat = new PopupManager(PopupItemAppearStyle.LeftToRight, ChatWindowPopupControl);
+            PopupManager.Chat = new PopupManager(PopupItemAppearStyle.Left, ChatWindowPopupControl);
         }
 
         /// <summary>

@@ -78,12 +78,12 @@ namespace Cyvanix.Client.Win.Views
 
                     if (drugContactIsInGroup)
                     {                        
-                        PopupManager.Chat.Popup(string.Format("The contact '{0}' is already in '{1}'.", drugContact.DisplayName, ViewModel.RecipientInfo.ContactJid.User), 5000, PopupImages.Error, header: "Can not add", duration: 0.95);                           
+                        PopupManager.Chat.Popup(string.Format("The contact '{0}' is already in '{1}'.", drugContact.DisplayName, ViewModel.RecipientInfo.ContactJid.User), 5000, PopupImages.Error, headerText: "Can not add", opacity: 0.95);                           
                         return;
                     }
                     else if (drugContact.IsGroup)
                     {
-                        PopupManager.Chat.Popup(string.Format("The contact '{0}' is a group." + Environment.NewLine + "We really don't like if you are going to add a group into a group :)", drugContact.DisplayName), 5000, PopupImages.Error, header: "Cannot add", duration: 0.95);                          
+                        PopupManager.Chat.Popup(string.Format("The contact '{0}' is a group." + Environment.NewLine + "We really don't like if you are going to add a group into a group :)", drugContact.DisplayName), 5000, PopupImages.Error, headerText: "Cannot add", opacity: 0.95);                          
                         return;
                     }
 
@@ -91,7 +91,7 @@ namespace Cyvanix.Client.Win.Views
                     ViewModel.RecipientInfo.GroupMembers.Add(drugContact);
                     XmppManager.Instance.MucManager.GrantMembership(ViewModel.RecipientInfo.ContactJid.ToNicknameResource(), drugContact.ContactJid.ToNicknameResource());
                     XmppManager.Instance.MucManager.Invite(drugContact.ContactJid.ToNicknameResource(), ViewModel.RecipientInfo.ContactJid.ToNicknameResource());
-                    PopupManager.Chat.Popup(string.Format("You have just invited '{0}' to '{1}'.", drugContact.DisplayName, ViewModel.RecipientInfo.ContactJid.User), 5000, PopupImages.Information, header: "Invitation sent", duration: 0.95);
+                    PopupManager.Chat.Popup(string.Format("You have just invited '{0}' to '{1}'.", drugContact.DisplayName, ViewModel.RecipientInfo.ContactJid.User), 5000, PopupImages.Information, headerText: "Invitation sent", opacity: 0.95);
                 }
             }
         }

@@ -18,6 +18,8 @@ namespace Cyvanix.Client.Win.Views
             // The window is its own DataContext so the markup can bind to DefaultNickname and the
             // other properties.
             this.DataContext = this;
+            // Callers set DefaultNickname after the constructor, so the box takes it when shown.
+            Loaded += (s, e) => NicknameTextBox.Text = DefaultNickname;
         }
         // This field is not an element in the window. Just a place to store the default value.
         private string _defaultNickname;

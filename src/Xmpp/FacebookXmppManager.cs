@@ -1,7 +1,6 @@
 using agsXMPP;
 using agsXMPP.Sasl;
 using agsXMPP.Sasl.Facebook;
-using agsXMPP.protocol.Base;
 using agsXMPP.protocol.sasl;
 using agsXMPP.protocol.client;
 using agsXMPP.protocol.iq.roster;

@@ -26,7 +26,7 @@ namespace Cyvanix.Client.Win.Xmpp
     public static bool IsGroup(this Jid jid)
     {
       ArgumentChecker.NotNull(jid, "[not specified]");
-      return jid.Server.Equals("conference.xmpp.chatservice.example", StringComparison.InvariantCultureIgnoreCase);
+      return jid.Server.Equals(XmppManager.ConferenceXmppServer, StringComparison.InvariantCultureIgnoreCase);
     }
 
     public static bool BareEquals(this Jid a, Jid b)

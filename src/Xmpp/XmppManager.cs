@@ -1,9 +1,6 @@
 using Cyvanix.Client.Win.Communication;
 using agsXMPP.Xml.Dom;
-using Bomb.Cyvanix.Utility.Extensions;
 using agsXMPP;
-using Helper = Bomb.Cyvanix.Common.Helper;
-using Cyvanix.Client.Win.Communication.Raspado.Contracts;
 
 namespace Cyvanix.Client.Win.Xmpp
 {

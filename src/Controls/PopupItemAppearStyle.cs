@@ -1,0 +1,8 @@
+namespace Cyvanix.Client.Win.Controls
+{
+	public enum PopupItemAppearStyle
+	{
+		Left,
+		Right
+	}
+}

@@ -1,0 +1,9 @@
+namespace Cyvanix.Client.Win.ViewModels
+{
+	public enum ContactState
+	{
+		Online,
+		Dnd,
+		Offline
+	}
+}
