@@ -6,29 +6,12 @@ namespace Cyvanix.Client.Win.ViewModels
 	/// <summary>
 	/// A command that runs an action; it is always executable.
 	/// </summary>
-	public class RelayCommand : ICommand
+	public class RelayCommand : RelayCommand<object>
 	{
-		private readonly Action _action;
-
 		public RelayCommand(Action action)
+			: base(parameter => action())
 		{
-			_action = action.NotNull("action");
-		}
-
-		public event EventHandler CanExecuteChanged
-		{
-			add { }
-			remove { }
-		}
-
-		public bool CanExecute(object parameter)
-		{
-			return true;
-		}
-
-		public void Execute(object parameter)
-		{
-			_action();
+			action.NotNull("action");
 		}
 	}
 

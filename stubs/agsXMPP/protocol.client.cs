@@ -61,19 +61,14 @@ namespace agsXMPP.protocol.client
 		public const string Client = "jabber:client";
 	}
 
-	public class Message : Element
+	/// <summary>
+	/// What messages, presences and IQs share: their addresses and id.
+	/// </summary>
+	public class Stanza : Element
 	{
-		public Message()
-			: base("message", Xmlns.Client)
+		protected Stanza(string tagName)
+			: base(tagName, Xmlns.Client)
 		{
-		}
-
-		public Message(Jid to, Jid from, string body)
-			: this()
-		{
-			To = to;
-			From = from;
-			Body = body;
 		}
 
 		public Jid From
@@ -92,6 +87,22 @@ namespace agsXMPP.protocol.client
 		{
 			get { return GetAttribute("id"); }
 			set { SetAttribute("id", value); }
+		}
+	}
+
+	public class Message : Stanza
+	{
+		public Message()
+			: base("message")
+		{
+		}
+
+		public Message(Jid to, Jid from, string body)
+			: this()
+		{
+			To = to;
+			From = from;
+			Body = body;
 		}
 
 		/// <summary>
@@ -110,10 +121,10 @@ namespace agsXMPP.protocol.client
 		}
 	}
 
-	public class Presence : Element
+	public class Presence : Stanza
 	{
 		public Presence()
-			: base("presence", Xmlns.Client)
+			: base("presence")
 		{
 		}
 
@@ -122,24 +133,6 @@ namespace agsXMPP.protocol.client
 		{
 			Show = show;
 			Status = status;
-		}
-
-		public Jid From
-		{
-			get { return GetJid("from"); }
-			set { SetJid("from", value); }
-		}
-
-		public Jid To
-		{
-			get { return GetJid("to"); }
-			set { SetJid("to", value); }
-		}
-
-		public string Id
-		{
-			get { return GetAttribute("id"); }
-			set { SetAttribute("id", value); }
 		}
 
 		/// <summary>
@@ -167,20 +160,14 @@ namespace agsXMPP.protocol.client
 		}
 	}
 
-	public class IQ : Element
+	public class IQ : Stanza
 	{
 		public IQ(IqType type, Jid from, Jid to)
-			: base("iq", Xmlns.Client)
+			: base("iq")
 		{
 			SetAttribute("type", type.ToString());
-			SetJid("from", from);
-			SetJid("to", to);
-		}
-
-		public string Id
-		{
-			get { return GetAttribute("id"); }
-			set { SetAttribute("id", value); }
+			From = from;
+			To = to;
 		}
 	}
 
