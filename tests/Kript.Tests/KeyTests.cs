@@ -1,0 +1,135 @@
+using System;
+using System.IO;
+using Cyvanix.Client.Win.Communication;
+using Cyvanix.Client.Win.Crypto;
+using Xunit;
+
+namespace Kript.Tests
+{
+	/// <summary>
+	/// Key pair and messages, as KeysPanelViewModel, ChatViewModel and ContactsPanelViewModel join them.
+	/// CyvanixKeyStore works under the working directory, so each test runs in a temporary one.
+	/// </summary>
+	public class KeyTests : IDisposable
+	{
+		private const string Password = "login-Password-1";
+		private readonly AuthData _auth = ApiClient.Instance.Auth;
+		private readonly string[] _oldAuth;
+		private readonly string _oldDirectory = Environment.CurrentDirectory;
+		private readonly string _directory = Path.Combine(Path.GetTempPath(), "kript-keys-" + Guid.NewGuid().ToString("N"));
+
+		public KeyTests()
+		{
+			_oldAuth = new[] { _auth.CyvanixId, _auth.Email, _auth.Password };
+			Directory.CreateDirectory(_directory);
+			Environment.CurrentDirectory = _directory;
+		}
+
+		public void Dispose()
+		{
+			_auth.CyvanixId = _oldAuth[0];
+			_auth.Email = _oldAuth[1];
+			_auth.Password = _oldAuth[2];
+			Environment.CurrentDirectory = _oldDirectory;
+			Directory.Delete(_directory, true);
+		}
+
+		private void LogIn(string cyvanixId, string email)
+		{
+			_auth.CyvanixId = cyvanixId;
+			_auth.Email = email;
+			_auth.Password = Password;
+		}
+
+		/// <summary>
+		/// KeysPanelViewModel's constructor and GenerateKeys (without the upload to the key server).
+		/// </summary>
+		private void GenerateKeys()
+		{
+			CyvanixKeyStore.Initialize(_auth.CyvanixId);
+			string publicKeyFileName = _auth.CyvanixId + "/keys/latest.public";
+			string secretKeyFileName = _auth.CyvanixId + "/keys/latest.secret";
+			PgpHelper.GenerateKeyForGPG(string.Format("{0} <{1}>", _auth.CyvanixId, _auth.Email),
+			                            Password, secretKeyFileName, publicKeyFileName);
+			CyvanixKeyStore.Current.SavePublicKeyToStore(_auth.CyvanixId, File.ReadAllText(publicKeyFileName));
+			CyvanixKeyStore.Current.AddSecretKeyToStore(File.ReadAllText(secretKeyFileName));
+			CyvanixKeyStore.Initialize(_auth.CyvanixId);
+		}
+
+		[Fact]
+		public void GeneratedKeyPairIsFoundAndOpenedInTheStore()
+		{
+			LogIn("10000001", "owner@example.com");
+			GenerateKeys();
+
+			var store = CyvanixKeyStore.Current;
+			var publicKey = store.GetPublicKey("10000001");
+			Assert.NotNull(publicKey);
+			Assert.Equal(publicKey.KeyId, store.GetPrivateKey(publicKey.KeyId, Password).KeyId);
+			Assert.False(store.PrivateKeyRequiresPassword(publicKey.KeyId));
+			Assert.NotNull(store.MyLatestPrivateKey);
+			Assert.Equal(publicKey.KeyId, store.MyLatestPrivateKey.KeyId);
+		}
+
+		[Fact]
+		public void SecretKeyDoesNotOpenWithAWrongPassword()
+		{
+			LogIn("10000002", "owner@example.com");
+			GenerateKeys();
+			string secretKeyFileName = "10000002/keys/latest.secret";
+			long keyId = PgpHelper.ReadPrivateKey(secretKeyFileName, Password).KeyId;
+
+			Assert.Throws<CyvanixCryptoException>(() => PgpHelper.ReadPrivateKey(secretKeyFileName, "wrong-password"));
+
+			// A login password that does not open latest.secret leaves the key locked in the store.
+			_auth.Password = "another-password";
+			CyvanixKeyStore.Initialize("10000002");
+			Assert.Null(CyvanixKeyStore.Current.MyLatestPrivateKey);
+			Assert.True(CyvanixKeyStore.Current.PrivateKeyRequiresPassword(keyId));
+			Assert.Throws<CyvanixCryptoException>(() => CyvanixKeyStore.Current.GetPrivateKey(keyId, "wrong-password"));
+		}
+
+		[Fact]
+		public void MessageToTheRecipientsKeyIsDecryptedByTheRecipient()
+		{
+			const string text = "Meet at 10, gate B — Grüße";
+			LogIn("10000003", "recipient@example.com");
+			GenerateKeys();
+			string recipientPublicKey = File.ReadAllText("10000003/keys/latest.public");
+
+			// Sender: ContactInfoViewModel.PublicKey stores the key from the key server, SendMessage encrypts.
+			LogIn("10000004", "sender@example.com");
+			CyvanixKeyStore.Initialize("10000004");
+			CyvanixKeyStore.Current.SavePublicKeyToStore("10000003", recipientPublicKey);
+			string body = PgpHelper.EncryptToArmoredMessage(text, CyvanixKeyStore.Current.GetPublicKey("10000003"));
+			Assert.DoesNotContain("Meet", body);
+
+			// Recipient: ContactsPanelViewModel.xmpp_OnMessage.
+			LogIn("10000003", "recipient@example.com");
+			CyvanixKeyStore.Initialize("10000003");
+			var store = CyvanixKeyStore.Current;
+			var pubKeyData = PgpHelper.GetPgpPublicKeyEncryptedData(body);
+			Assert.True(store.SecretKeyExists(pubKeyData.KeyId));
+			var pk = store.PrivateKeyRequiresPassword(pubKeyData.KeyId) ?
+				store.GetPrivateKey(pubKeyData.KeyId, _auth.Password) :
+				store.GetPrivateKey(pubKeyData.KeyId, "");
+			Assert.Equal(text, PgpHelper.DecryptFromArmoredMessage(body, pk));
+		}
+
+		[Fact]
+		public void MessageToAKeyTheStoreLacksIsNotDecrypted()
+		{
+			LogIn("10000005", "other@example.com");
+			GenerateKeys();
+			string body = PgpHelper.EncryptToArmoredMessage("not for this device",
+				CyvanixKeyStore.Current.GetPublicKey("10000005"));
+
+			LogIn("10000006", "recipient@example.com");
+			GenerateKeys();
+			var store = CyvanixKeyStore.Current;
+			var pubKeyData = PgpHelper.GetPgpPublicKeyEncryptedData(body);
+			Assert.False(store.SecretKeyExists(pubKeyData.KeyId));
+			Assert.Throws<CyvanixCryptoException>(() => PgpHelper.DecryptFromArmoredMessage(body, store.MyLatestPrivateKey));
+		}
+	}
+}
