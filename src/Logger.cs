@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.CompilerServices;
 
 namespace Cyvanix.Client.Win
 {
@@ -20,11 +21,12 @@ namespace Cyvanix.Client.Win
 		}
 
 		/// <summary>
-		/// The frame of the caller of the method that calls this, skipping skipFrames more.
+		/// The frame skipFrames above this method's own: 1 is the method that calls it.
 		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static StackFrame GetStackFrame(int skipFrames)
 		{
-			return new StackFrame(skipFrames + 1);
+			return new StackFrame(skipFrames);
 		}
 
 		public static void Log(string format, params object[] args)
