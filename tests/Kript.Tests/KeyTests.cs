@@ -117,6 +117,20 @@ namespace Kript.Tests
 		}
 
 		[Fact]
+		public void AContactIdThatLeavesItsFolderIsRefusedByTheKeyStoreAndTheHistory()
+		{
+			LogIn("10000007", "owner@example.com");
+			GenerateKeys();
+			string key = File.ReadAllText("10000007/keys/latest.public");
+
+			// ContactInfoViewModel.PublicKey and ChatViewModel.History take the ID from the contact's JID.
+			Assert.Throws<CyvanixCryptoException>(() => CyvanixKeyStore.Current.SavePublicKeyToStore("../../escaped", key));
+			Assert.Throws<CyvanixCryptoException>(() => new PgpChatHistory("10000007", "x/../../../escaped"));
+			Assert.Empty(Directory.GetFiles(".", "escaped*"));
+			Assert.Empty(Directory.GetFiles("10000007", "escaped*"));
+		}
+
+		[Fact]
 		public void MessageToAKeyTheStoreLacksIsNotDecrypted()
 		{
 			LogIn("10000005", "other@example.com");
