@@ -52,7 +52,7 @@ namespace Kript.Tests
 			string address = Settings.Application.ApiBaseAddress;
 			try
 			{
-				Settings.Application.ApiBaseAddress = "http://127.0.0.1:" + ApiServerFixture.FreeTcpPort() + "/";
+				Settings.Application.ApiBaseAddress = "http://127.0.0.1:" + LocalServer.FreeTcpPort() + "/";
 				Assert.Equal(42666, api.FindUser(email, "pw1").errorCode);
 			}
 			finally

@@ -1,9 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using Cyvanix.Client.Win;
 using Cyvanix.Client.Win.Communication;
 using Xunit;
@@ -28,29 +25,8 @@ namespace Kript.Tests
 			TempRoot = Path.Combine(Path.GetTempPath(), "kript-tests-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(TempRoot);
 
-			int port = FreeTcpPort();
-			var info = new ProcessStartInfo("python3", string.Format("\"{0}\" --port {1}", Path.Combine(RepoRoot, "stubs", "api_server.py"), port))
-			{
-				UseShellExecute = false,
-				RedirectStandardOutput = true,
-				RedirectStandardError = true
-			};
-			_server = Process.Start(info);
-			_server.OutputDataReceived += (s, e) => { };
-			_server.ErrorDataReceived += (s, e) => { };
-			_server.BeginOutputReadLine();
-			_server.BeginErrorReadLine();
-
-			var deadline = DateTime.UtcNow.AddSeconds(15);
-			while (!Answers(port))
-			{
-				if (_server.HasExited || DateTime.UtcNow > deadline)
-				{
-					Dispose();
-					throw new InvalidOperationException("stubs/api_server.py did not start on port " + port + ".");
-				}
-				Thread.Sleep(100);
-			}
+			int port = LocalServer.FreeTcpPort();
+			_server = LocalServer.StartPython(string.Format("\"{0}\" --port {1}", Path.Combine(RepoRoot, "stubs", "api_server.py"), port), RepoRoot, port);
 
 			// Settings saves settings.xml in the working directory: keep it out of the build output.
 			string previous = Environment.CurrentDirectory;
@@ -64,8 +40,7 @@ namespace Kript.Tests
 		public string TempRoot { get; private set; }
 
 		/// <summary>
-		/// Makes a fresh directory under TempRoot the working directory (the key store, settings and
-		/// VpnManager live under it); Dispose restores it and ApiClient.Instance.Auth.
+		/// A fresh working directory under TempRoot (see TestScope).
 		/// </summary>
 		public TestScope BeginTest()
 		{
@@ -87,31 +62,6 @@ namespace Kript.Tests
 			ApiClient.Instance.Auth.Password = password;
 			ApiClient.Instance.Auth.CyvanixId = ApiClient.Instance.LoadCyvanixId().data;
 			return email;
-		}
-
-		public static int FreeTcpPort()
-		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			return port;
-		}
-
-		public static bool Answers(int port)
-		{
-			try
-			{
-				using (var client = new TcpClient())
-				{
-					client.Connect(IPAddress.Loopback, port);
-					return true;
-				}
-			}
-			catch (SocketException)
-			{
-				return false;
-			}
 		}
 
 		public void Dispose()
@@ -137,32 +87,6 @@ namespace Kript.Tests
 			catch (IOException)
 			{
 			}
-		}
-	}
-
-	public sealed class TestScope : IDisposable
-	{
-		private readonly string _previousDirectory = Environment.CurrentDirectory;
-		private readonly AuthData _auth = ApiClient.Instance.Auth;
-		private readonly string[] _previousAuth;
-
-		public TestScope(string directory)
-		{
-			_previousAuth = new[] { _auth.ClientId, _auth.SessionKey, _auth.Email, _auth.CyvanixId, _auth.Password };
-			Directory.CreateDirectory(directory);
-			Environment.CurrentDirectory = WorkingDirectory = directory;
-		}
-
-		public string WorkingDirectory { get; private set; }
-
-		public void Dispose()
-		{
-			Environment.CurrentDirectory = _previousDirectory;
-			_auth.ClientId = _previousAuth[0];
-			_auth.SessionKey = _previousAuth[1];
-			_auth.Email = _previousAuth[2];
-			_auth.CyvanixId = _previousAuth[3];
-			_auth.Password = _previousAuth[4];
 		}
 	}
 

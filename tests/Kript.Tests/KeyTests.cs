@@ -13,25 +13,12 @@ namespace Kript.Tests
 	public class KeyTests : IDisposable
 	{
 		private const string Password = "login-Password-1";
+		private readonly TestScope _scope = new TestScope();
 		private readonly AuthData _auth = ApiClient.Instance.Auth;
-		private readonly string[] _oldAuth;
-		private readonly string _oldDirectory = Environment.CurrentDirectory;
-		private readonly string _directory = Path.Combine(Path.GetTempPath(), "kript-keys-" + Guid.NewGuid().ToString("N"));
-
-		public KeyTests()
-		{
-			_oldAuth = new[] { _auth.CyvanixId, _auth.Email, _auth.Password };
-			Directory.CreateDirectory(_directory);
-			Environment.CurrentDirectory = _directory;
-		}
 
 		public void Dispose()
 		{
-			_auth.CyvanixId = _oldAuth[0];
-			_auth.Email = _oldAuth[1];
-			_auth.Password = _oldAuth[2];
-			Environment.CurrentDirectory = _oldDirectory;
-			Directory.Delete(_directory, true);
+			_scope.Dispose();
 		}
 
 		private void LogIn(string cyvanixId, string email)

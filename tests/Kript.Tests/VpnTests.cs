@@ -66,7 +66,7 @@ namespace Kript.Tests
 				vpn.StopOpenVpn();
 			}
 			Assert.Equal(VpnConnectionState.Disconnected, vpn.GetConnectionState());
-			Assert.True(WaitFor(() => !ApiServerFixture.Answers(7505)), "OpenVPN still listens on its management port.");
+			Assert.True(WaitFor(() => !LocalServer.Answers(7505)), "OpenVPN still listens on its management port.");
 		}
 
 		private static bool WaitFor(Func<bool> condition)
