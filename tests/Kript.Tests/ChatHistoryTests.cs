@@ -29,13 +29,7 @@ namespace Kript.Tests
 			_auth.CyvanixId = "20000001";
 			_auth.Email = "owner@example.com";
 			_auth.Password = Password;
-			// The user's key pair, as KeysPanelViewModel.GenerateKeys makes it.
-			CyvanixKeyStore.Initialize("20000001");
-			PgpHelper.GenerateKeyForGPG("20000001 <owner@example.com>", Password,
-			                            "20000001/keys/latest.secret", "20000001/keys/latest.public");
-			CyvanixKeyStore.Current.SavePublicKeyToStore("20000001", File.ReadAllText("20000001/keys/latest.public"));
-			CyvanixKeyStore.Current.AddSecretKeyToStore(File.ReadAllText("20000001/keys/latest.secret"));
-			CyvanixKeyStore.Initialize("20000001");
+			_scope.GenerateKeys(Password);
 
 			var sent = new[] { "first words", "second: Grüße", "third and last" };
 			var history = new PgpChatHistory(_auth.CyvanixId, "20000002");

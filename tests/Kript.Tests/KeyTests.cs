@@ -28,26 +28,11 @@ namespace Kript.Tests
 			_auth.Password = Password;
 		}
 
-		/// <summary>
-		/// KeysPanelViewModel's constructor and GenerateKeys (without the upload to the key server).
-		/// </summary>
-		private void GenerateKeys()
-		{
-			CyvanixKeyStore.Initialize(_auth.CyvanixId);
-			string publicKeyFileName = _auth.CyvanixId + "/keys/latest.public";
-			string secretKeyFileName = _auth.CyvanixId + "/keys/latest.secret";
-			PgpHelper.GenerateKeyForGPG(string.Format("{0} <{1}>", _auth.CyvanixId, _auth.Email),
-			                            Password, secretKeyFileName, publicKeyFileName);
-			CyvanixKeyStore.Current.SavePublicKeyToStore(_auth.CyvanixId, File.ReadAllText(publicKeyFileName));
-			CyvanixKeyStore.Current.AddSecretKeyToStore(File.ReadAllText(secretKeyFileName));
-			CyvanixKeyStore.Initialize(_auth.CyvanixId);
-		}
-
 		[Fact]
 		public void GeneratedKeyPairIsFoundAndOpenedInTheStore()
 		{
 			LogIn("10000001", "owner@example.com");
-			GenerateKeys();
+			_scope.GenerateKeys(Password);
 
 			var store = CyvanixKeyStore.Current;
 			var publicKey = store.GetPublicKey("10000001");
@@ -62,7 +47,7 @@ namespace Kript.Tests
 		public void SecretKeyDoesNotOpenWithAWrongPassword()
 		{
 			LogIn("10000002", "owner@example.com");
-			GenerateKeys();
+			_scope.GenerateKeys(Password);
 			string secretKeyFileName = "10000002/keys/latest.secret";
 			long keyId = PgpHelper.ReadPrivateKey(secretKeyFileName, Password).KeyId;
 
@@ -81,7 +66,7 @@ namespace Kript.Tests
 		{
 			const string text = "Meet at 10, gate B — Grüße";
 			LogIn("10000003", "recipient@example.com");
-			GenerateKeys();
+			_scope.GenerateKeys(Password);
 			string recipientPublicKey = File.ReadAllText("10000003/keys/latest.public");
 
 			// Sender: ContactInfoViewModel.PublicKey stores the key from the key server, SendMessage encrypts.
@@ -107,7 +92,7 @@ namespace Kript.Tests
 		public void AContactIdThatLeavesItsFolderIsRefusedByTheKeyStoreAndTheHistory()
 		{
 			LogIn("10000007", "owner@example.com");
-			GenerateKeys();
+			_scope.GenerateKeys(Password);
 			string key = File.ReadAllText("10000007/keys/latest.public");
 
 			// ContactInfoViewModel.PublicKey and ChatViewModel.History take the ID from the contact's JID.
@@ -121,12 +106,12 @@ namespace Kript.Tests
 		public void MessageToAKeyTheStoreLacksIsNotDecrypted()
 		{
 			LogIn("10000005", "other@example.com");
-			GenerateKeys();
+			_scope.GenerateKeys(Password);
 			string body = PgpHelper.EncryptToArmoredMessage("not for this device",
 				CyvanixKeyStore.Current.GetPublicKey("10000005"));
 
 			LogIn("10000006", "recipient@example.com");
-			GenerateKeys();
+			_scope.GenerateKeys(Password);
 			var store = CyvanixKeyStore.Current;
 			var pubKeyData = PgpHelper.GetPgpPublicKeyEncryptedData(body);
 			Assert.False(store.SecretKeyExists(pubKeyData.KeyId));

@@ -33,15 +33,9 @@ namespace Kript.Tests
 		[Fact]
 		public void KeysAreGivenToPluginsAndTheSecretKeyOnlyForTheLoginPassword()
 		{
-			// The user's key pair, as KeysPanelViewModel.GenerateKeys makes it.
-			CyvanixKeyStore.Initialize("30000001");
-			PgpHelper.GenerateKeyForGPG("30000001 <owner@example.com>", Password,
-			                            "30000001/keys/latest.secret", "30000001/keys/latest.public");
+			_scope.GenerateKeys(Password);
 			string publicKey = File.ReadAllText("30000001/keys/latest.public");
 			string secretKey = File.ReadAllText("30000001/keys/latest.secret");
-			CyvanixKeyStore.Current.SavePublicKeyToStore("30000001", publicKey);
-			CyvanixKeyStore.Current.AddSecretKeyToStore(secretKey);
-			CyvanixKeyStore.Initialize("30000001");
 
 			var service = new PluginApiService();
 			Assert.Equal(new[] { publicKey }, service.GetPublicKeys());

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Cyvanix.Client.Win.Communication;
+using Cyvanix.Client.Win.Crypto;
 
 namespace Kript.Tests
 {
@@ -31,6 +32,21 @@ namespace Kript.Tests
 		}
 
 		public string WorkingDirectory { get; private set; }
+
+		/// <summary>
+		/// KeysPanelViewModel's constructor and GenerateKeys (without the upload to the key server).
+		/// </summary>
+		public void GenerateKeys(string password)
+		{
+			CyvanixKeyStore.Initialize(_auth.CyvanixId);
+			string publicKeyFileName = _auth.CyvanixId + "/keys/latest.public";
+			string secretKeyFileName = _auth.CyvanixId + "/keys/latest.secret";
+			PgpHelper.GenerateKeyForGPG(string.Format("{0} <{1}>", _auth.CyvanixId, _auth.Email),
+			                            password, secretKeyFileName, publicKeyFileName);
+			CyvanixKeyStore.Current.SavePublicKeyToStore(_auth.CyvanixId, File.ReadAllText(publicKeyFileName));
+			CyvanixKeyStore.Current.AddSecretKeyToStore(File.ReadAllText(secretKeyFileName));
+			CyvanixKeyStore.Initialize(_auth.CyvanixId);
+		}
 
 		public void Dispose()
 		{
