@@ -1,7 +1,8 @@
 #!/usr/bin/env python3
 # Stand-in for the program's web API (the real service can't be had here): a small working
 # server for this machine that ApiClient (src/Communication/ApiClient.cs) talks to.
-# Python 3, standard library only; all state is in memory and lost on exit.
+# Python 3, standard library only; all state is in memory and lost on exit. As a billing
+# stand-in it answers unpaid: a user's product list (loadProducts) stays empty.
 #
 #   python3 stubs/api_server.py --port N      (binds 127.0.0.1)
 #
@@ -41,13 +42,6 @@ from urllib.parse import parse_qs, unquote, urlsplit
 
 NOT_SIGNED_IN, EMAIL_IN_USE, BAD_CREDENTIALS, NOT_FOUND, BAD_REQUEST = 1, 2, 3, 4, 5
 
-# The product catalogue the server keeps; every new account is given a service of product 1.
-PRODUCTS = [
-    {"pid": 1, "name": "Kript Messenger", "groupName": "Messaging",
-     "billingCycle": "Free Account", "firstPaymentAmount": 0.0, "recurringAmount": 0.0,
-     "paymentMethod": "none", "paymentMethodName": "None"},
-]
-
 
 class ApiError(Exception):
     def __init__(self, code, message):
@@ -66,7 +60,6 @@ class State:
         self.files = {}          # token -> (fileName, bytes)
         self.vpn = {}            # srvId -> {"port", "proc"}
         self.next_client = 1001
-        self.next_service = 1
         self.openvpn_copy = None
 
     # --- accounts ---------------------------------------------------------------------------
@@ -88,11 +81,8 @@ class State:
                 "email": email.strip(), "password": password, "facebookId": None,
                 "number": len(self.users) + 1,
                 "dateCreated": now, "lastLogin": "",
-                "services": [dict(PRODUCTS[0], id=self.next_service, serviceId=self.next_service,
-                                  orderId=self.next_service, regDate=now[:10], status="Active",
-                                  username=email.strip())],
+                "products": [],  # what the user has bought: nothing can be bought here
             }
-            self.next_service += 1
             self.by_email[email.strip().lower()] = cid
             return cid
 
@@ -274,7 +264,7 @@ def a_load_client_details(state, h, f, u):
 
 
 def a_load_products(state, h, f, u):
-    return u["services"]
+    return u["products"]
 
 
 def a_update_password(state, h, f, u):

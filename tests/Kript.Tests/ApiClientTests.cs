@@ -133,7 +133,9 @@ namespace Kript.Tests
 
 			var details = api.LoadClientDetails().data;
 			Assert.Equal(new[] { "Ann", "Lee", email }, new[] { details.firstName, details.lastName, details.email });
-			Assert.Equal(email, Assert.Single(api.LoadProducts().data).username);
+			var products = api.LoadProducts();
+			Assert.True(products.Succeed, products.message);
+			Assert.Empty(products.data);
 
 			Assert.True(api.UpdatePassword("pw-new").Succeed);
 			Assert.False(api.FindUser(email, "pw").Succeed);
