@@ -15,7 +15,10 @@ namespace Cyvanix.Client.Win.Controls
 	{
 		private readonly string _message;
 		private readonly bool _removeOnPageChange;
-		private readonly Border _control;
+		private readonly ImageSource _image;
+		private readonly string _headerText;
+		private readonly double _opacity;
+		private Border _control;
 		private bool _isVisible = true;
 		private DispatcherTimer _closeTimer;
 		private DateTime? _closeTime;
@@ -25,44 +28,9 @@ namespace Cyvanix.Client.Win.Controls
 			_message = message;
 			_removeOnPageChange = removeOnPageChange;
 
-			var closeButton = new Button { Content = "x", HorizontalAlignment = HorizontalAlignment.Right, Padding = new Thickness(4, 0, 4, 0) };
-			closeButton.Click += (s, e) =>
-			{
-				e.Handled = true;
-				RaiseClosed();
-			};
-
-			var header = new DockPanel();
-			DockPanel.SetDock(closeButton, Dock.Right);
-			header.Children.Add(closeButton);
-			header.Children.Add(new TextBlock { Text = headerText, FontWeight = FontWeights.Bold });
-
-			var body = new DockPanel { Margin = new Thickness(0, 4, 0, 0) };
-			if (image != null)
-				body.Children.Add(new Image { Source = image, Width = 32, Height = 32, Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Top });
-			body.Children.Add(new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap });
-
-			var content = new StackPanel();
-			content.Children.Add(header);
-			content.Children.Add(body);
-
-			_control = new Border
-			{
-				Child = content,
-				Width = 280,
-				Padding = new Thickness(8),
-				Background = Brushes.White,
-				BorderBrush = Brushes.Gray,
-				BorderThickness = new Thickness(1),
-				CornerRadius = new CornerRadius(4),
-				Opacity = opacity
-			};
-			_control.MouseLeftButtonUp += (s, e) =>
-			{
-				var handler = OnClick;
-				if (handler != null)
-					handler(this, EventArgs.Empty);
-			};
+			_image = image;
+			_headerText = headerText;
+			_opacity = opacity;
 		}
 
 		public event EventHandler Closed;
@@ -77,9 +45,13 @@ namespace Cyvanix.Client.Win.Controls
 			get { return _removeOnPageChange; }
 		}
 
+		/// <summary>
+		/// The box is built at its first use, on the thread that uses it: PopupManager touches it only on
+		/// its dispatcher, so a popup can be raised from any thread.
+		/// </summary>
 		public UIElement Control
 		{
-			get { return _control; }
+			get { return _control ?? (_control = CreateControl()); }
 		}
 
 		public EventHandler OnClick { get; set; }
@@ -93,7 +65,8 @@ namespace Cyvanix.Client.Win.Controls
 			set
 			{
 				_isVisible = value;
-				_control.Dispatcher.BeginInvoke(() => _control.Visibility = value ? Visibility.Visible : Visibility.Collapsed);
+				if (_control != null)
+					_control.Dispatcher.BeginInvoke(() => _control.Visibility = value ? Visibility.Visible : Visibility.Collapsed);
 			}
 		}
 
@@ -126,9 +99,53 @@ namespace Cyvanix.Client.Win.Controls
 			}
 
 			_closeTime = DateTime.Now.AddMilliseconds(visibleTime);
-			_closeTimer = new DispatcherTimer(DispatcherPriority.Normal, _control.Dispatcher) { Interval = TimeSpan.FromMilliseconds(visibleTime) };
+			_closeTimer = new DispatcherTimer(DispatcherPriority.Normal, Control.Dispatcher) { Interval = TimeSpan.FromMilliseconds(visibleTime) };
 			_closeTimer.Tick += (s, e) => RaiseClosed();
 			_closeTimer.Start();
+		}
+
+		private Border CreateControl()
+		{
+			var closeButton = new Button { Content = "x", HorizontalAlignment = HorizontalAlignment.Right, Padding = new Thickness(4, 0, 4, 0) };
+			closeButton.Click += (s, e) =>
+			{
+				e.Handled = true;
+				RaiseClosed();
+			};
+
+			var header = new DockPanel();
+			DockPanel.SetDock(closeButton, Dock.Right);
+			header.Children.Add(closeButton);
+			header.Children.Add(new TextBlock { Text = _headerText, FontWeight = FontWeights.Bold });
+
+			var body = new DockPanel { Margin = new Thickness(0, 4, 0, 0) };
+			if (_image != null)
+				body.Children.Add(new Image { Source = _image, Width = 32, Height = 32, Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Top });
+			body.Children.Add(new TextBlock { Text = _message, TextWrapping = TextWrapping.Wrap });
+
+			var content = new StackPanel();
+			content.Children.Add(header);
+			content.Children.Add(body);
+
+			var control = new Border
+			{
+				Child = content,
+				Width = 280,
+				Padding = new Thickness(8),
+				Background = Brushes.White,
+				BorderBrush = Brushes.Gray,
+				BorderThickness = new Thickness(1),
+				CornerRadius = new CornerRadius(4),
+				Opacity = _opacity,
+				Visibility = _isVisible ? Visibility.Visible : Visibility.Collapsed
+			};
+			control.MouseLeftButtonUp += (s, e) =>
+			{
+				var handler = OnClick;
+				if (handler != null)
+					handler(this, EventArgs.Empty);
+			};
+			return control;
 		}
 
 		private void RaiseClosed()
