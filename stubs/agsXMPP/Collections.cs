@@ -1,4 +1,4 @@
-// Stand-in for the agsXMPP library (own code written from the program's callers; no network):
+// Stand-in for the agsXMPP library (own code written from the program's callers; a working XMPP client):
 // a comparer of JIDs by their bare form.
 using System;
 using System.Collections;

@@ -1,5 +1,5 @@
-// Stand-in for the agsXMPP library (own code written from the program's callers; no network):
-// what an OnSaslStart handler sets to choose the sign-in mechanism. Nothing is sent with it.
+// Stand-in for the agsXMPP library (own code written from the program's callers; a working XMPP client):
+// what an OnSaslStart handler sets to choose the sign-in mechanism (used only by the refused Facebook sign-in).
 namespace agsXMPP.Sasl
 {
 	public abstract class ExtendedData

@@ -1,4 +1,4 @@
-// Stand-in for the agsXMPP library (own code written from the program's callers; no network):
+// Stand-in for the agsXMPP library (own code written from the program's callers; a working XMPP client):
 // XML nodes. An Element keeps its values in an XElement, so ToString() is the stanza's XML.
 using System;
 using System.Linq;
@@ -25,7 +25,10 @@ namespace agsXMPP.Xml.Dom
 		{
 		}
 
-		private Element(XElement xml)
+		/// <summary>
+		/// Adopts XML read from the stream.
+		/// </summary>
+		internal Element(XElement xml)
 		{
 			_xml = xml;
 			// The annotation leads from the XML back to this object, so FirstChild gives a child

@@ -1,6 +1,7 @@
-// Stand-in for the agsXMPP library (own code written from the program's callers; no network):
+// Stand-in for the agsXMPP library (own code written from the program's callers; a working XMPP client):
 // the client stanzas, the presence manager and the event delegates of XmppClientConnection.
 using System;
+using System.Xml.Linq;
 using agsXMPP.Sasl;
 using agsXMPP.Xml.Dom;
 using agsXMPP.protocol.iq.roster;
@@ -71,6 +72,11 @@ namespace agsXMPP.protocol.client
 		{
 		}
 
+		internal Stanza(XElement xml)
+			: base(xml)
+		{
+		}
+
 		public Jid From
 		{
 			get { return GetJid("from"); }
@@ -94,6 +100,11 @@ namespace agsXMPP.protocol.client
 	{
 		public Message()
 			: base("message")
+		{
+		}
+
+		internal Message(XElement xml)
+			: base(xml)
 		{
 		}
 
@@ -125,6 +136,11 @@ namespace agsXMPP.protocol.client
 	{
 		public Presence()
 			: base("presence")
+		{
+		}
+
+		internal Presence(XElement xml)
+			: base(xml)
 		{
 		}
 
@@ -168,6 +184,11 @@ namespace agsXMPP.protocol.client
 			SetAttribute("type", type.ToString());
 			From = from;
 			To = to;
+		}
+
+		internal IQ(XElement xml)
+			: base(xml)
+		{
 		}
 	}
 

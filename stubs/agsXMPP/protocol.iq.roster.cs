@@ -1,6 +1,7 @@
-// Stand-in for the agsXMPP library (own code written from the program's callers; no network):
+// Stand-in for the agsXMPP library (own code written from the program's callers; a working XMPP client):
 // roster items and the roster manager, which sends the roster-set IQs.
 using System;
+using System.Xml.Linq;
 using agsXMPP.Xml.Dom;
 using agsXMPP.protocol.client;
 
@@ -21,6 +22,11 @@ namespace agsXMPP.protocol.iq.roster
 
 		internal RosterItem()
 			: base("item", Xmlns)
+		{
+		}
+
+		internal RosterItem(XElement xml)
+			: base(xml)
 		{
 		}
 

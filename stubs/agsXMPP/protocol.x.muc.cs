@@ -1,7 +1,8 @@
-// Stand-in for the agsXMPP library (own code written from the program's callers; no network):
+// Stand-in for the agsXMPP library (own code written from the program's callers; a working XMPP client):
 // multi-user chat elements and the MUC manager, which sends the room stanzas.
 using System;
 using System.Globalization;
+using System.Xml.Linq;
 using agsXMPP.Xml.Dom;
 using agsXMPP.protocol.client;
 
@@ -56,6 +57,11 @@ namespace agsXMPP.protocol.x.muc
 	{
 		internal Invite()
 			: base("invite", Xmlns.User)
+		{
+		}
+
+		internal Invite(XElement xml)
+			: base(xml)
 		{
 		}
 
