@@ -20,9 +20,18 @@
 # real OpenVPN: a fresh static key and a server-side openvpn on a free UDP port of
 # 127.0.0.1 with --dev null, started from a copy of the binary under another name (the client
 # kills every process named "openvpn"). The server stops what it started when it exits.
+#
+# The chat server is Debian's prosody, started at start in the foreground from a config and a
+# self-signed certificate (openssl) written in the working folder: host xmpp.messaging.example
+# with the MUC component conference.xmpp.messaging.example, clients only by direct TLS on
+# 127.0.0.1:5223, no other ports, plain-text accounts, no in-band registration. findUser
+# registers the XMPP account <cyvanixId>@xmpp.messaging.example (or sets its password) with
+# prosodyctl before it replies; the password is the lower-case hex MD5 of the new session key,
+# as the client computes it. Without prosody (or openssl) the API serves all the same.
 
 import argparse
 import datetime
+import hashlib
 import io
 import ipaddress
 import json
@@ -36,11 +45,16 @@ import subprocess
 import sys
 import tempfile
 import threading
+import time
 import zipfile
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, unquote, urlsplit
 
 NOT_SIGNED_IN, EMAIL_IN_USE, BAD_CREDENTIALS, NOT_FOUND, BAD_REQUEST = 1, 2, 3, 4, 5
+
+XMPP_HOST = "xmpp.messaging.example"
+MUC_HOST = "conference." + XMPP_HOST
+XMPP_PORT = 5223
 
 
 class ApiError(Exception):
@@ -61,6 +75,9 @@ class State:
         self.vpn = {}            # srvId -> {"port", "proc"}
         self.next_client = 1001
         self.openvpn_copy = None
+        self.prosody = None      # the chat server's process
+        self.prosody_config = None
+        self.prosodyctl = None
 
     # --- accounts ---------------------------------------------------------------------------
 
@@ -94,6 +111,7 @@ class State:
             session_key = secrets.token_hex(16)
             self.sessions[session_key] = cid
             self.users[cid]["lastLogin"] = _now()
+            self.chat_account(cid, session_key)
             return self.users[cid]["clientId"], session_key
 
     def user_of(self, fields):
@@ -167,11 +185,102 @@ class State:
                     for sid, v in sorted(self.vpn.items(), key=lambda i: int(i[0]))
                     if v["proc"].poll() is None]
 
+    # --- chat server -------------------------------------------------------------------------
+
+    def start_chat(self):
+        prosody = shutil.which("prosody")
+        openssl = shutil.which("openssl")
+        self.prosodyctl = shutil.which("prosodyctl")
+        if prosody is None or openssl is None or self.prosodyctl is None:
+            raise ApiError(NOT_FOUND, "prosody or openssl is not installed on this machine.")
+        with socket.socket() as s:  # prosody only logs a port it cannot open, so look first
+            s.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
+            try:
+                s.bind(("127.0.0.1", XMPP_PORT))
+            except OSError as e:
+                raise ApiError(BAD_REQUEST, "port %d is in use: %s" % (XMPP_PORT, e))
+        cdir = os.path.join(self.workdir, "chat")
+        certs = os.path.join(cdir, "certs")
+        os.makedirs(os.path.join(cdir, "data"))
+        os.makedirs(certs)
+        key = os.path.join(certs, XMPP_HOST + ".key")
+        cert = os.path.join(certs, XMPP_HOST + ".crt")
+        subprocess.run([openssl, "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
+                        "-subj", "/CN=" + XMPP_HOST,
+                        "-addext", "subjectAltName=DNS:%s,DNS:%s" % (XMPP_HOST, MUC_HOST),
+                        "-keyout", key, "-out", cert],
+                       check=True, stdout=subprocess.DEVNULL, stderr=subprocess.DEVNULL)
+        tls = '{ key = "%s"; certificate = "%s" }' % (key, cert)
+        log_path = os.path.join(cdir, "prosody.log")
+        config = "\n".join([
+            "run_as_root = true",
+            'pidfile = "%s"' % os.path.join(cdir, "prosody.pid"),
+            'data_path = "%s"' % os.path.join(cdir, "data"),
+            'log = { info = "%s" }' % log_path,
+            'certificates = "%s"' % certs,
+            'modules_enabled = { "roster", "saslauth", "tls", "disco", "presence", "offline",'
+            ' "posix" }',
+            'authentication = "internal_plain"',
+            "allow_registration = false",
+            'interfaces = { "127.0.0.1" }',
+            "c2s_ports = { }",
+            "s2s_ports = { }",
+            "component_ports = { }",
+            "http_ports = { }",
+            "https_ports = { }",
+            "legacy_ssl_ports = { %d }" % XMPP_PORT,
+            'legacy_ssl_interfaces = { "127.0.0.1" }',
+            "legacy_ssl_ssl = " + tls,
+            "ssl = " + tls,
+            'VirtualHost "%s"' % XMPP_HOST,
+            'Component "%s" "muc"' % MUC_HOST,
+            ""])
+        self.prosody_config = os.path.join(cdir, "prosody.cfg.lua")
+        with open(self.prosody_config, "w") as f:
+            f.write(config)
+        log = open(log_path, "ab")
+        self.prosody = subprocess.Popen([prosody, "--config", self.prosody_config, "-F"],
+                                        stdout=log, stderr=subprocess.STDOUT,
+                                        stdin=subprocess.DEVNULL)
+        log.close()
+        deadline = time.monotonic() + 5
+        while True:
+            if self.prosody.poll() is not None:
+                raise ApiError(BAD_REQUEST, "prosody did not start; see %s." % log_path)
+            try:
+                socket.create_connection(("127.0.0.1", XMPP_PORT), 0.2).close()
+                return
+            except OSError:
+                pass
+            if time.monotonic() > deadline:
+                _stop(self.prosody)
+                raise ApiError(BAD_REQUEST, "prosody does not listen on %d; see %s."
+                               % (XMPP_PORT, log_path))
+            time.sleep(0.1)
+
+    def chat_account(self, cid, session_key):
+        # prosodyctl register creates the account or, if it exists, sets its password.
+        if self.prosody is None or self.prosody.poll() is not None:
+            return
+        password = hashlib.md5(session_key.encode("utf-8")).hexdigest()
+        try:
+            done = subprocess.run([self.prosodyctl, "--config", self.prosody_config, "register",
+                                   cid, XMPP_HOST, password],
+                                  stdout=subprocess.PIPE, stderr=subprocess.STDOUT, timeout=20)
+            if done.returncode != 0:
+                print("No chat account for %s: %s" % (cid, done.stdout.decode(errors="replace")),
+                      flush=True)
+        except (OSError, subprocess.SubprocessError) as e:
+            print("No chat account for %s: %s" % (cid, e), flush=True)
+
     def stop_all(self):
         with self.lock:
             for v in self.vpn.values():
                 _stop(v["proc"])
             self.vpn.clear()
+            if self.prosody is not None:
+                _stop(self.prosody)
+                self.prosody = None
 
 
 def _now():
@@ -400,6 +509,10 @@ def main():
         state.load_keys(None)  # one VPN server runs from the start, so vpnList lists it
     except (ApiError, OSError, subprocess.SubprocessError) as e:
         print("No VPN server: %s" % e, flush=True)
+    try:
+        state.start_chat()
+    except (ApiError, OSError, subprocess.SubprocessError) as e:
+        print("No chat server: %s" % e, flush=True)
 
     def on_signal(signum, frame):
         raise KeyboardInterrupt
