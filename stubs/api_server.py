@@ -234,6 +234,12 @@ class State:
             "ssl = " + tls,
             'VirtualHost "%s"' % XMPP_HOST,
             'Component "%s" "muc"' % MUC_HOST,
+            # Groups stay and open at once, and joining replays no history, so a group is
+            # rejoined after a new login and no message reaches an invitee before its roster
+            # lists the room.
+            "muc_room_default_persistent = true",
+            "muc_room_locking = false",
+            "muc_room_default_history_length = 0",
             ""])
         self.prosody_config = os.path.join(cdir, "prosody.cfg.lua")
         with open(self.prosody_config, "w") as f:

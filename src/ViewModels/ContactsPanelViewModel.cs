@@ -252,18 +252,17 @@ namespace Cyvanix.Client.Win.ViewModels
         {
             Helper.TryCatchWrap<CyvanixException>(() =>
             {
-                // Group senders are not handled here. Facebook senders are dropped unless they are
-                // app users.
-                if (message.From.IsGroup()) return;
+                // Facebook senders are dropped unless they are app users.
                 if (message.From.Server.EndsWith("facebook.com") && !FacebookXmppManager.Instance.IsAppUser(message.From)) return;
 
                 var xmpp = XmppManager.Instance.Connection;
                 Logger.Log("OnMessge {0}\n{1}\n{2}", message.Type, message.Body, message.InnerXml);
 
                 Invite inv = MessageToInvite(message);
-                // Only invitations addressed to the own id raise the popup. Processing continues
-                // afterwards, so a body on the same message still reaches the chat below.
-                if (inv != null && inv.To.User.Equals(ApiClient.Instance.Auth.CyvanixId, StringComparison.InvariantCultureIgnoreCase))
+                // Only invitations addressed to the own id raise the popup. A room forwards them
+                // addressed to the invitee, and their body, for older clients, does not reach the
+                // chat below.
+                if (inv != null && message.To.User.Equals(ApiClient.Instance.Auth.CyvanixId, StringComparison.InvariantCultureIgnoreCase))
                 {
                     PopupManager.Main.Popup(
                         String.Format("Would you like to join the group '{0}'?" + Environment.NewLine +
@@ -290,7 +289,7 @@ namespace Cyvanix.Client.Win.ViewModels
                             xmpp.Send(new Message
                             {
                                 From = XmppManager.Instance.Connection.MyJID,
-                                To = message.From.ToNicknameResource(),
+                                To = message.From,
                                 Type = MessageType.groupchat,
                                 Body = "Hi! I've accepted the invitation.",
                                 Id = Guid.NewGuid().ToString()
@@ -303,8 +302,7 @@ namespace Cyvanix.Client.Win.ViewModels
                             PopupManager.Main.RemovePopup(popup);
                         }, headerText: "Group invitation");
                 }
-
-                if (message.Body != null)
+                else if (message.Body != null)
                 {
                     ChatViewModel chatViewModel = null;
                     // The lock keeps one ChatViewModel per bare JID across threads. Creation is
@@ -457,10 +455,6 @@ namespace Cyvanix.Client.Win.ViewModels
         {
             Helper.TryCatchWrap<CyvanixException>(() =>
             {
-                // Group JIDs are skipped, so rooms added to the roster never appear here as
-                // ordinary contacts.
-                if (rosterItem.Jid.IsGroup()) return;
-
                 var xmpp = XmppManager.Instance.Connection;
                 Logger.Log("OnRosterItem {0} {1}", rosterItem.Jid.Bare , rosterItem.Subscription);
                 var contactInfo = new ContactInfoViewModel
