@@ -99,20 +99,19 @@ namespace agsXMPP
 		}
 
 		/// <summary>
-		/// Runs and forgets the callback waiting for this answer's id; false when none waits.
+		/// Runs and forgets the callback waiting for this answer's id, if one waits.
 		/// </summary>
-		internal bool Answer(IQ iq)
+		internal void Answer(IQ iq)
 		{
 			IqCB callback;
 			lock (_callbacks)
 			{
 				if (iq.Id == null || !_callbacks.TryGetValue(iq.Id, out callback))
-					return false;
+					return;
 				_callbacks.Remove(iq.Id);
 			}
 			if (callback != null)
 				callback(_connection, iq, null);
-			return true;
 		}
 	}
 
@@ -359,7 +358,7 @@ namespace agsXMPP
 		{
 			// Invitations and roster items are read back as the stand-in's classes (FirstChild and
 			// Element.Wrap find them through the XML's annotation).
-			foreach (var invite in xml.Descendants(XName.Get("invite", "http://jabber.org/protocol/muc#user")).ToList())
+			foreach (var invite in xml.Descendants(XName.Get("invite", agsXMPP.protocol.x.muc.Xmlns.User)).ToList())
 				new Invite(invite);
 			foreach (var item in xml.Descendants(XName.Get("item", RosterItem.Xmlns)).ToList())
 				new RosterItem(item);
