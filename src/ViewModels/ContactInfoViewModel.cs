@@ -177,7 +177,7 @@ namespace Cyvanix.Client.Win.ViewModels
                 if (!IsGroup) return;
                 Presence join = new Presence {
                     From = XmppManager.Instance.Connection.MyJID,
-                    To = ContactJid,
+                    To = ContactJid.ToNicknameResource(),
                     Type = PresenceType.available,
                     Id = Guid.NewGuid().ToString()
                 };

@@ -3,11 +3,15 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Text;
 using agsXMPP;
+using agsXMPP.Collections;
 using agsXMPP.protocol.client;
 using agsXMPP.protocol.iq.roster;
+using agsXMPP.protocol.x.muc;
+using agsXMPP.Xml.Dom;
 using Cyvanix.Client.Win;
 using Cyvanix.Client.Win.Communication;
 using Cyvanix.Client.Win.Crypto;
+using Cyvanix.Client.Win.ViewModels;
 using Cyvanix.Client.Win.Xmpp;
 using Xunit;
 
@@ -128,6 +132,44 @@ namespace Kript.Tests
 			Assert.True(CyvanixKeyStore.Current.SecretKeyExists(pubKeyData.KeyId));
 			var privateKey = CyvanixKeyStore.Current.GetPrivateKey(pubKeyData.KeyId, ApiClient.Instance.Auth.Password);
 			Assert.Equal(text, PgpHelper.DecryptFromArmoredMessage(received.Body, privateKey));
+		}
+
+		[Fact]
+		public void InvitedContactOpeningTheGroupJoinsTheRoomAndGetsItsMessages()
+		{
+			// ContactsPanelViewModel.CreateGroup, with A's id as the nickname.
+			var room = new Jid("room-" + Guid.NewGuid().ToString("N"), XmppManager.ConferenceXmppServer, _jidA.User);
+			var mucOfA = new MucManager(_a);
+			var created = new BlockingCollection<Presence>();
+			_a.PresenceGrabber.Add(room, new BareJidComparer(), (s, presence, o) =>
+			{
+				_a.PresenceGrabber.Remove(room);
+				_a.RosterManager.AddRosterItem(room);
+				mucOfA.AcceptDefaultConfiguration(room);
+				created.Add(presence);
+			}, null);
+			mucOfA.JoinRoom(room, _jidA.User);
+			Assert.True(WaitFor(created, p => true));
+
+			// CyvanixChatControl's drop of a contact on the group's chat.
+			mucOfA.GrantMembership(room.ToNicknameResource(), _jidB.ToNicknameResource());
+			mucOfA.Invite(_jidB.ToNicknameResource(), room.ToNicknameResource());
+			Message invitation = null;
+			Assert.True(WaitFor(_messagesOfB, m => (invitation = m).From.BareEquals(room)));
+			Assert.Equal(_jidB.User, invitation.To.User);
+			Assert.IsType<Invite>(((Element)invitation).FirstChild.FirstChild);
+
+			// ChatViewModel.ShowChatView when the group's chat is first shown.
+			new ContactInfoViewModel { ContactJid = new Jid(room.Bare) }.EstablishGroupConnection();
+			Assert.True(WaitFor(_presencesOfB, p => p.From.BareEquals(room) && p.From.Resource == _jidB.User && p.Type == PresenceType.available));
+
+			// ChatViewModel.SendMessage for a group.
+			var sent = new Message(room.ToEmptyResource(), _a.MyJID.ToEmptyResource(), "Hello group " + Guid.NewGuid()) { Type = MessageType.groupchat };
+			_a.Send(sent);
+			Message received = null;
+			Assert.True(WaitFor(_messagesOfB, m => (received = m).Body == sent.Body));
+			Assert.True(received.From.BareEquals(room));
+			Assert.Equal(_jidA.User, received.From.Resource);
 		}
 	}
 }
