@@ -160,7 +160,7 @@ namespace Kript.Tests
 			Assert.IsType<Invite>(((Element)invitation).FirstChild.FirstChild);
 
 			// ChatViewModel.ShowChatView when the group's chat is first shown.
-			new ContactInfoViewModel { ContactJid = new Jid(room.Bare) }.EstablishGroupConnection();
+			new ContactInfoViewModel { ContactJid = room.ToEmptyResource() }.EstablishGroupConnection();
 			Assert.True(WaitFor(_presencesOfB, p => p.From.BareEquals(room) && p.From.Resource == _jidB.User && p.Type == PresenceType.available));
 
 			// ChatViewModel.SendMessage for a group.
