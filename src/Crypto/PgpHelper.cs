@@ -87,7 +87,7 @@ namespace Cyvanix.Client.Win.Crypto
                 var publicKeyRing = secretKeyRingGenerator.GeneratePublicKeyRing();
                 var secretKeyRing = secretKeyRingGenerator.GenerateSecretKeyRing();
 
-                using (var os = File.OpenWrite(secretKeyFileName))
+                using (var os = File.Create(secretKeyFileName))
                 {
                     using (var aos = new ArmoredOutputStream(os))
                     {
@@ -95,7 +95,7 @@ namespace Cyvanix.Client.Win.Crypto
                     }
                 }
 
-                using (var os = File.OpenWrite(publicKeyFileName))
+                using (var os = File.Create(publicKeyFileName))
                 {
                     using (var aos = new ArmoredOutputStream(os))
                     {
@@ -426,7 +426,7 @@ namespace Cyvanix.Client.Win.Crypto
                 if (encData.IsIntegrityProtected())
                 {
                     if (!encData.Verify())
-                        Logger.Log("message failed integrity check");
+                        throw new PgpException("message failed integrity check");
                     else
                         Logger.Log("message integrity check passed");
                 }
@@ -534,14 +534,16 @@ namespace Cyvanix.Client.Win.Crypto
 
                 var outputFilePath = decryptedFilePath ?? GetLiteralDataFileName(lData.FileName);
 
-                Stream fOut = File.Create(outputFilePath);
-                Streams.PipeAll(lDataStream, fOut);
-                fOut.Close();
+                using (Stream fOut = File.Create(outputFilePath))
+                    Streams.PipeAll(lDataStream, fOut);
 
                 if (encData.IsIntegrityProtected())
                 {
                     if (!encData.Verify())
-                        Logger.Log("message failed integrity check");
+                    {
+                        File.Delete(outputFilePath);
+                        throw new PgpException("message failed integrity check");
+                    }
                     else
                         Logger.Log("message integrity check passed");
                 }

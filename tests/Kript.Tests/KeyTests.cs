@@ -1,7 +1,11 @@
 using System;
 using System.IO;
+using System.Text;
 using Cyvanix.Client.Win.Communication;
 using Cyvanix.Client.Win.Crypto;
+using Org.BouncyCastle.Bcpg;
+using Org.BouncyCastle.Bcpg.OpenPgp;
+using Org.BouncyCastle.Utilities.IO;
 using Xunit;
 
 namespace Kript.Tests
@@ -86,6 +90,55 @@ namespace Kript.Tests
 				store.GetPrivateKey(pubKeyData.KeyId, _auth.Password) :
 				store.GetPrivateKey(pubKeyData.KeyId, "");
 			Assert.Equal(text, PgpHelper.DecryptFromArmoredMessage(body, pk));
+		}
+
+		/// <summary>
+		/// Flips the last byte of the armored data: the end of the integrity check, so the content still decompresses.
+		/// </summary>
+		private static byte[] TamperArmored(byte[] armored)
+		{
+			byte[] data;
+			using (var input = new ArmoredInputStream(new MemoryStream(armored)))
+				data = Streams.ReadAll(input);
+			data[data.Length - 1] ^= 1;
+			var output = new MemoryStream();
+			using (var armor = new ArmoredOutputStream(output))
+				armor.Write(data, 0, data.Length);
+			return output.ToArray();
+		}
+
+		[Fact]
+		public void MessageAndFileChangedOnTheWayAreRefused()
+		{
+			LogIn("10000008", "owner@example.com");
+			_scope.GenerateKeys(Password);
+			var store = CyvanixKeyStore.Current;
+			var publicKey = store.GetPublicKey("10000008");
+			var privateKey = store.GetPrivateKey(publicKey.KeyId, Password);
+
+			// ChatViewModel.SendMessage, then ContactsPanelViewModel.xmpp_OnMessage.
+			string body = PgpHelper.EncryptToArmoredMessage("pay 10 to 10000009", publicKey);
+			string changed = Encoding.UTF8.GetString(TamperArmored(Encoding.UTF8.GetBytes(body)));
+			Assert.Throws<CyvanixCryptoException>(() => PgpHelper.DecryptFromArmoredMessage(changed, privateKey));
+
+			// ChatViewModel.SendFile, then DownloadAndDecryptFile.
+			File.WriteAllText("report.txt", "quarterly figures");
+			var encrypted = new MemoryStream();
+			PgpHelper.EncryptFile(encrypted, publicKey, "report.txt", SymmetricKeyAlgorithmTag.Cast5, true, true);
+			Assert.Throws<CyvanixCryptoException>(() =>
+				PgpHelper.DecryptFile(new MemoryStream(TamperArmored(encrypted.ToArray())), "saved.txt", privateKey));
+			Assert.False(File.Exists("saved.txt"));
+		}
+
+		[Fact]
+		public void KeysGeneratedOverLongerOldKeyFilesReplaceThem()
+		{
+			File.WriteAllText("old.secret", new string('x', 20000));
+			File.WriteAllText("old.public", new string('x', 20000));
+			PgpHelper.GenerateKeyForGPG("10000010 <owner@example.com>", Password, "old.secret", "old.public");
+
+			Assert.EndsWith("-----END PGP PRIVATE KEY BLOCK-----", File.ReadAllText("old.secret").TrimEnd());
+			Assert.EndsWith("-----END PGP PUBLIC KEY BLOCK-----", File.ReadAllText("old.public").TrimEnd());
 		}
 
 		[Fact]
