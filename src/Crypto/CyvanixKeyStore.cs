@@ -100,8 +100,8 @@ namespace Cyvanix.Client.Win.Crypto
         {
             Helper.TryCatchWrap<CyvanixCryptoException>(() =>
             {
-                // SortedList rejects a duplicate key, so a second key with the same CreationTime
-                // throws here, before it reaches the list and the dictionary.
+                // Keys with the same CreationTime are all kept: the list's comparer never finds
+                // two times equal (see ReloadKeysFromStore).
                 _publicKeySortedList.Add(key.CreationTime, key);
                 _publicKeyList.Add(key);
                 _publicKeyDic[key.KeyId] = key;
@@ -130,7 +130,8 @@ namespace Cyvanix.Client.Win.Crypto
                 {
                     // Every index is rebuilt from disk. The private key cache is emptied, so
                     // secret keys must be unlocked again.
-                    _publicKeySortedList = new SortedList<DateTime, PgpPublicKey>();
+                    _publicKeySortedList = new SortedList<DateTime, PgpPublicKey>(
+                        Comparer<DateTime>.Create((x, y) => x < y ? -1 : 1));
 
                     _publicKeyList = new List<PgpPublicKey>();
                     _secretKeyList = new List<PgpSecretKey>();
@@ -258,9 +259,7 @@ namespace Cyvanix.Client.Win.Crypto
                 if (_secretKeyDic.ContainsKey(keyId))
                     _secretKeyDic.Remove(keyId);
 
-                var key = _secretKeyList.SingleOrDefault(sk => sk.KeyId == keyId);
-                if (key != null)
-                    _secretKeyList.Remove(key);
+                _secretKeyList.RemoveAll(sk => sk.KeyId == keyId);
 
                 if (_secretKRBDic.ContainsKey(keyId))
                     _secretKRBDic.Remove(keyId);

@@ -5,6 +5,10 @@ using Cyvanix.Client.Win.Communication;
 using Cyvanix.Client.Win.Crypto;
 using Org.BouncyCastle.Bcpg;
 using Org.BouncyCastle.Bcpg.OpenPgp;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Utilities.IO;
 using Xunit;
 
@@ -139,6 +143,38 @@ namespace Kript.Tests
 
 			Assert.EndsWith("-----END PGP PRIVATE KEY BLOCK-----", File.ReadAllText("old.secret").TrimEnd());
 			Assert.EndsWith("-----END PGP PUBLIC KEY BLOCK-----", File.ReadAllText("old.public").TrimEnd());
+		}
+
+		[Fact]
+		public void StoreKeepsKeysCreatedInTheSameSecondAndDeletesAKeyAddedTwice()
+		{
+			LogIn("10000011", "owner@example.com");
+			_scope.GenerateKeys(Password);
+
+			// Two contacts whose keys were made in the same second, as ContactInfoViewModel.PublicKey stores them.
+			var generator = new RsaKeyPairGenerator();
+			generator.Init(new RsaKeyGenerationParameters(BigInteger.ValueOf(0x10001), new SecureRandom(), 1024, 8));
+			DateTime created = DateTime.UtcNow;
+			foreach (string contact in new[] { "10000012", "10000013" })
+			{
+				var keyPair = new PgpKeyPair(PublicKeyAlgorithmTag.RsaGeneral, generator.GenerateKeyPair(), created);
+				var ring = new PgpKeyRingGenerator(PgpSignature.PositiveCertification, keyPair, contact,
+					SymmetricKeyAlgorithmTag.Aes256, "pw".ToCharArray(), true, null, null, new SecureRandom());
+				var armored = new MemoryStream();
+				using (var armor = new ArmoredOutputStream(armored))
+					ring.GeneratePublicKeyRing().Encode(armor);
+				File.WriteAllBytes("10000011/keys/public/" + contact + ".public", armored.ToArray());
+			}
+			CyvanixKeyStore.Initialize("10000011");
+			Assert.NotNull(CyvanixKeyStore.Current.GetPublicKey("10000012"));
+			Assert.NotNull(CyvanixKeyStore.Current.GetPublicKey("10000013"));
+
+			// KeysPanelViewModel.ImportKeyPairFromFile deletes a stored secret key with the imported key's ID.
+			var store = CyvanixKeyStore.Current;
+			long keyId = store.GetPublicKey("10000011").KeyId;
+			store.AddSecretKeyToStore(File.ReadAllText("10000011/keys/latest.secret"));
+			store.DeleteSecretKey(keyId);
+			Assert.False(store.SecretKeyExists(keyId));
 		}
 
 		[Fact]
