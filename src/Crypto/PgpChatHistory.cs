@@ -59,10 +59,10 @@ namespace Cyvanix.Client.Win.Crypto
 
         private string EncryptBase64(string data, PgpPublicKey pk)
         {
-            // The input is returned unchanged unless the whole block completes.
             string res = data;
 
-            Helper.TryCatchLog(() =>
+            // A field that cannot be encrypted throws, so AddEntry writes nothing in the clear.
+            Helper.TryCatchWrap<CyvanixCryptoException>(() =>
             {
                 // Each field must already hold Base64 text.
                 byte[] bytes = Convert.FromBase64String(data);

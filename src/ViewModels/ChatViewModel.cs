@@ -567,14 +567,14 @@ namespace Cyvanix.Client.Win.ViewModels
                     MessagesRtb.Document.Blocks.Add(paragraph);
                     MessagesRtb.ScrollToEnd();
 
-                    // History save
+                    // History save; an entry that cannot be encrypted is logged and not saved.
                     if (saveHistory)
-                        History.AddEntry(new PgpChatEntry
+                        Helper.TryCatchLog(() => History.AddEntry(new PgpChatEntry
                         {
                             AuthorCyvanixId = message.AuthorCyvanixId.ToBase64String(),
                             Message = message.Text.ToBase64String(),
                             Timestamp = message.Timestamp.ToBase64String()
-                        });
+                        }));
                 }, callingFrame));
             }
         }

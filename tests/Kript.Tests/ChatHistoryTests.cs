@@ -59,5 +59,22 @@ namespace Kript.Tests
 			Assert.Equal(new[] { "20000002", "20000001" }, entries.Select(e => e.AuthorCyvanixId.FromBase64String()));
 			Assert.Equal(new[] { "10:00:01", "10:00:02" }, entries.Select(e => e.Timestamp.FromBase64String()));
 		}
+
+		[Fact]
+		public void WithoutTheOwnPublicKeyNothingIsWrittenInTheClear()
+		{
+			_auth.CyvanixId = "20000003";
+			_auth.Password = Password;
+			CyvanixKeyStore.Initialize(_auth.CyvanixId);
+
+			var history = new PgpChatHistory(_auth.CyvanixId, "20000004");
+			Assert.Throws<CyvanixCryptoException>(() => history.AddEntry(new PgpChatEntry
+			{
+				AuthorCyvanixId = "20000003".ToBase64String(),
+				Message = "plain words".ToBase64String(),
+				Timestamp = "10:00:00".ToBase64String()
+			}));
+			Assert.Empty(File.ReadAllLines("20000003/history/history_20000004.txt"));
+		}
 	}
 }
