@@ -131,7 +131,7 @@ namespace Cyvanix.Client.Win.Crypto
 
             lock (_syncRoot)
             {
-                // An exception on any line leaves the loop. Entries already added stay in res.
+                // A line that cannot be read is logged and skipped; the lines after it are still read.
                 Helper.TryCatchLog(() =>
                     {
                         string[] lines = File.ReadAllLines(_fileName);
@@ -143,16 +143,19 @@ namespace Cyvanix.Client.Win.Crypto
                         {
                             string line = lines[i];
 
-                            byte[] bytes = Convert.FromBase64String(line);
-                            PgpChatEntry encryptedChatEntry = (PgpChatEntry)_formatter.Deserialize(new MemoryStream(bytes));
-                            PgpChatEntry chatEntry = new PgpChatEntry
+                            Helper.TryCatchLog(() =>
                             {
-                                AuthorCyvanixId = DecryptBase64(encryptedChatEntry.AuthorCyvanixId),
-                                Message = DecryptBase64(encryptedChatEntry.Message),
-                                Timestamp = DecryptBase64(encryptedChatEntry.Timestamp)
-                            };
+                                byte[] bytes = Convert.FromBase64String(line);
+                                PgpChatEntry encryptedChatEntry = (PgpChatEntry)_formatter.Deserialize(new MemoryStream(bytes));
+                                PgpChatEntry chatEntry = new PgpChatEntry
+                                {
+                                    AuthorCyvanixId = DecryptBase64(encryptedChatEntry.AuthorCyvanixId),
+                                    Message = DecryptBase64(encryptedChatEntry.Message),
+                                    Timestamp = DecryptBase64(encryptedChatEntry.Timestamp)
+                                };
 
-                            res.Add(chatEntry);
+                                res.Add(chatEntry);
+                            });
                         }
                     });
             }
