@@ -1,6 +1,7 @@
 #region
 
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -102,8 +103,10 @@ namespace Cyvanix.Client.Win.UpdateServices
                 var localFileTmp = localFile + ".tmp";
 
                 var client = new WebClient();
-                client.DownloadFileCompleted += delegate {
-                    File.Move(localFileTmp, localFile);
+                client.DownloadFileCompleted += delegate(object sender, AsyncCompletedEventArgs args) {
+                    // A failed download keeps its temporary name, so the caller's File.Exists check finds no installer.
+                    if (args.Error == null && !args.Cancelled)
+                        File.Move(localFileTmp, localFile);
                     if (progressCallback != null) progressCallback(100);
                     if(methodCompletedCallback != null) methodCompletedCallback();
                 };

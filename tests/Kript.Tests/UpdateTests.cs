@@ -68,6 +68,18 @@ namespace Kript.Tests
 		}
 
 		[Fact]
+		public void AFailedDownloadLeavesNoInstaller()
+		{
+			using (var completed = new ManualResetEventSlim())
+			{
+				UpdateManager.Instance.DownloadUpdateAsync(new Version(9, 9, 9, 9), null, completed.Set);
+				Assert.True(completed.Wait(TimeSpan.FromSeconds(30)));
+			}
+
+			Assert.False(File.Exists(Path.Combine("Updates", "Kript-for-Windows-install-9.9.9.9.exe")));
+		}
+
+		[Fact]
 		public void PresentInstallerIsNotFetchedAgainAndAMissingUpdateInfoFails()
 		{
 			File.WriteAllText(Path.Combine("Updates", Installer), "already here");
