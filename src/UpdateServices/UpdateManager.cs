@@ -126,10 +126,10 @@ namespace Cyvanix.Client.Win.UpdateServices
                 updateProcess.StartInfo.FileName = Path.Combine(UpdatesDirectory, String.Format(UpdateNameTemplate, version));
                 updateProcess.StartInfo.Verb = "runas";
                 updateProcess.StartInfo.Arguments = @"/SILENT /NOCANCEL";
+                updateProcess.Start();
                 App.Current.Dispatcher.BeginInvoke((Action) (() => {
                     App.Current.Shutdown(0);
                 }));
-                updateProcess.Start();
             });
         }
         public void InitializeUpdatesAutoCheck()
