@@ -242,7 +242,22 @@ namespace Cyvanix.Client.Win.UpdateServices
                         Logger.Log(callingFrame,
                             "A new update version {0} is already present on this machine.", latestVersion);
                         Logger.Log("A new update version {0} passed integrity checks and going to be installed.", latestVersion);
-                        InstallUpdate(latestVersion);
+                        if (PopupManager.Main != null)
+                            PopupManager.Main.Popup(String.Format(
+                                "New application version is {0}." + Environment.NewLine +
+                                "Your currently installed application version is {1}." + Environment.NewLine +
+                                "Click this message to install the new version now." + Environment.NewLine +
+                                "Close this message to remind later.",
+                                latestVersion, App.Current.Version), -1, PopupImages.Exclamation, (_, __) => InstallUpdate(latestVersion),
+                                headerText: "Kript updates", opacity: 0.95);
+                        else if (CustomMessageBox.Show(
+                                     String.Format("New application version is {0}." + Environment.NewLine +
+                                                   "Your currently installed application version is {1}." + Environment.NewLine +
+                                                   "Press 'Yes' to install the new version now." + Environment.NewLine +
+                                                   "Press 'No' to install the new version later.",
+                                                   latestVersion, App.Current.Version),
+                                     "Update the application now?", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                            InstallUpdate(latestVersion);
                     }
                 }
                 else
