@@ -217,7 +217,7 @@ namespace Cyvanix.Client.Win.Controls
                             popupItem.OnClick = onClick;
                             
                             // If the item was hidden between queuing and running this, it stays in
-                            // _items but is never put on the canvas.
+                            // _items off the canvas until the same message is popped up again.
                             if (popupItem.IsVisible)
                             {
                                 MakeFreeSpace(GetDesiredSize(popupItem.Control).Height);
@@ -243,6 +243,24 @@ namespace Cyvanix.Client.Win.Controls
                     Dispatcher.BeginInvoke(() =>
                     {
                         // restart timer
+
+                        // An item hidden by ClearPopups, PageChanging or MakeFreeSpace is put back
+                        // as a new popup, unless it was removed meanwhile.
+                        bool hidden;
+                        lock (_syncRoot)
+                            hidden = !popupItem.IsVisible && _items.Contains(popupItem);
+
+                        if (hidden)
+                        {
+                            MakeFreeSpace(GetDesiredSize(popupItem.Control).Height);
+                            popupItem.IsVisible = true;
+
+                            if (!PopupsCanvas.Children.Contains(popupItem.Control))
+                                PopupsCanvas.Children.Add(popupItem.Control);
+
+                            popupItem.Control.BeginAnimation(Canvas.TopProperty, null);
+                            popupItem.Control.SetValue(Canvas.TopProperty, -1.0);
+                        }
 
                         if (popupItem.IsVisible)
                         {
