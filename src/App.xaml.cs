@@ -106,6 +106,11 @@ namespace Cyvanix.Client.Win
 						tryAgain = !AppMutex.WaitOne(1000);
 					}
 				}
+				catch (AbandonedMutexException)
+				{
+					// The other instance ended without releasing the mutex; the wait owns it all the same.
+					tryAgain = false;
+				}
 				catch (WaitHandleCannotBeOpenedException)
 				{
 					// No mutex of that name exists yet, so this instance creates it already owned
