@@ -102,6 +102,8 @@ namespace Cyvanix.Client.Win
 					// instance's mutex before asking the user.
 					for (var attempt = 0; attempt < 10 && tryAgain; attempt++)
 					{
+						if (AppMutex != null)
+							AppMutex.Dispose();
 						AppMutex = Mutex.OpenExisting(AppMutexName);
 						tryAgain = !AppMutex.WaitOne(1000);
 					}
