@@ -195,7 +195,7 @@ namespace Cyvanix.Client.Win
 			CustomMessageBox.Show(message + Environment.NewLine + Environment.NewLine + "The above message is copied to the clipboard",
 				"Failure", MessageBoxButton.OK, MessageBoxImage.Hand);
 
-			Shutdown(1);
+			Current.Dispatcher.Invoke(new Action(() => Shutdown(1)));
 		}
 
 		private void Current_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
