@@ -85,7 +85,9 @@ namespace Cyvanix.Client.Win.Plugins.PluginsApi
         {
             Helper.TryCatchLog(() => {
 
-                if (_host != null)
+                if (_host != null && _host.State == CommunicationState.Faulted)
+                    _host.Abort();
+                else if (_host != null)
                     _host.Close();
 
             });
