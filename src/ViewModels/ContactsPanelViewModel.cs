@@ -305,18 +305,18 @@ namespace Cyvanix.Client.Win.ViewModels
                 else if (message.Body != null)
                 {
                     ChatViewModel chatViewModel = null;
-                    // The lock keeps one ChatViewModel per bare JID across threads. Creation is
-                    // marshalled to the UI thread synchronously while the lock is held, so
-                    // chatViewModel is set before it is stored.
-                    lock (_chatsSync)
+                    // The lock keeps one ChatViewModel per bare JID across threads. The whole
+                    // get-or-create runs on the UI thread, where the other users of the lock run,
+                    // so this thread never holds the lock while it waits for the UI thread.
+                    Application.Current.Dispatcher.Invoke((Action) (() =>
                     {
-                        if (_chats.ContainsKey(message.From.Bare))
+                        lock (_chatsSync)
                         {
-                            chatViewModel = _chats[message.From.Bare];
-                        }
-                        else
-                        {
-                            Application.Current.Dispatcher.Invoke((Action) (() =>
+                            if (_chats.ContainsKey(message.From.Bare))
+                            {
+                                chatViewModel = _chats[message.From.Bare];
+                            }
+                            else
                             {
                                 chatViewModel = new ChatViewModel
                                 {
@@ -326,10 +326,10 @@ namespace Cyvanix.Client.Win.ViewModels
                                 };
                                 // This back-link lets the contact entry reach its open chat.
                                 chatViewModel.RecipientInfo.ChatViewModel = chatViewModel;
-                            }));
-                            _chats.Add(message.From.Bare, chatViewModel);
+                                _chats.Add(message.From.Bare, chatViewModel);
+                            }
                         }
-                    }
+                    }));
 
                     chatViewModel.ShowChatView(false);
                     // Decryption has its own catch. A failure leaves the body as received, and the
