@@ -318,10 +318,17 @@ namespace Cyvanix.Client.Win.ViewModels
                             }
                             else
                             {
+                                // A sender that is neither a contact nor a pending request gets
+                                // an entry of its own for the chat.
                                 chatViewModel = new ChatViewModel
                                 {
                                     ContactsPanelViewModel = this,
-                                    RecipientInfo = FindContactInfo(message.From.Bare),
+                                    RecipientInfo = FindContactInfo(message.From.Bare) ?? new ContactInfoViewModel
+                                    {
+                                        ContactsPanelViewModel = this,
+                                        ContactJid = message.From.ToEmptyResource(),
+                                        CyvanixId = "<NA>"
+                                    },
                                     Messages = new ObservableCollection<ChatMessage>()
                                 };
                                 // This back-link lets the contact entry reach its open chat.
