@@ -334,6 +334,8 @@ namespace Cyvanix.Client.Win.ViewModels
         /// </summary>
         private void SendFile()
         {
+            // As for a text message, group chats are never encrypted.
+            EncryptMessage = !RecipientInfo.IsGroup;
             // The key is checked before the file dialog opens, so the user is not asked to pick a
             // file that cannot be sent.
             if (RecipientInfo.PublicKey == null && EncryptMessage)
@@ -361,14 +363,16 @@ namespace Cyvanix.Client.Win.ViewModels
                     {
                         try
                         {
-                            using (Stream encryptedStream = File.OpenWrite(encFileName))
-                            {
-                                PgpHelper.EncryptFile(encryptedStream, RecipientInfo.PublicKey, fileName, SymmetricKeyAlgorithmTag.Cast5, true, true); 
-                            }
+                            if (EncryptMessage)
+                                using (Stream encryptedStream = File.OpenWrite(encFileName))
+                                {
+                                    PgpHelper.EncryptFile(encryptedStream, RecipientInfo.PublicKey, fileName, SymmetricKeyAlgorithmTag.Cast5, true, true); 
+                                }
 
-                            // A null url means the upload failed. Only a local "Failed to send"
-                            // line is added, and nothing reaches the contact.
-                            string url = ApiClient.Instance.UploadFile(encFileName);
+                            // Without encryption the file itself is uploaded. A null url means the
+                            // upload failed. Only a local "Failed to send" line is added, and
+                            // nothing reaches the contact.
+                            string url = ApiClient.Instance.UploadFile(EncryptMessage ? encFileName : fileName);
                             if (url != null)
                             {
                                 // The contact receives IncomeFileHeader plus the link, which its
@@ -381,11 +385,11 @@ namespace Cyvanix.Client.Win.ViewModels
                                 string outMessage = EncryptMessage ? PgpHelper.EncryptToArmoredMessage(plainMessage, RecipientInfo.PublicKey) : plainMessage;
                                 if (!RecipientInfo.IsFb)
                                 {
-                                    // This keeps the contact's full JID, whereas SendMessage
-                                    // strips the resource from both ends.
-                                    Message msg = new Message(RecipientInfo.ContactJid, XmppManager.Instance.Connection.MyJID, outMessage);
+                                    // As in SendMessage, the contact's JID is reduced to bare form
+                                    // and groups get the groupchat type.
+                                    Message msg = new Message(RecipientInfo.ContactJid.ToEmptyResource(), XmppManager.Instance.Connection.MyJID, outMessage);
                                     msg.Id = Guid.NewGuid().ToString();
-                                    msg.Type = MessageType.chat;
+                                    msg.Type = RecipientInfo.IsGroup ? MessageType.groupchat : MessageType.chat;
                                     XmppManager.Instance.Connection.Send(msg);
                                 }
                                 else
@@ -446,8 +450,8 @@ namespace Cyvanix.Client.Win.ViewModels
             // Sending counts as reading the chat, even when the entered text turns out to be
             // empty.
             UnreadMessages = 0;
-            // Group chats are never encrypted. This overwrites the user's toggle on every send,
-            // and SendFile reads the value left by the last send (initially true).
+            // Group chats are never encrypted. This overwrites the user's toggle on every send, as
+            // SendFile does.
             EncryptMessage = !RecipientInfo.IsGroup;
             Helper.TryCatchWrap<CyvanixException>(() =>
             {
