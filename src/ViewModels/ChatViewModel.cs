@@ -398,6 +398,7 @@ namespace Cyvanix.Client.Win.ViewModels
                                     msg.Type = MessageType.chat;
                                     FacebookXmppManager.Instance.Connection.Send(msg);
                                 }
+                                SoundNotification.Instance.MessageSent();
                                 AddMessage(new ChatMessage
                                 {
                                     Author = ContactsPanelViewModel.Self.DisplayName,
@@ -417,11 +418,16 @@ namespace Cyvanix.Client.Win.ViewModels
                                 }, Settings.User.SaveChatHistory);
                             }
                         }
+                        catch (Exception e)
+                        {
+                            Logger.Log(e);
+                            PopupManager.Chat.Popup(string.Format("The file {0} was not sent.", shortFileName),
+                                5000, PopupImages.Error, null, false, false, "Sorry, cannot send");
+                        }
                         finally
                         {
                             // Runs even if encryption or upload throws, so the busy flag is always
                             // cleared and the temporary file is always removed.
-                            SoundNotification.Instance.MessageSent();
                             SendFileInProgress = false;
                             Helper.TryCatchLog(() => File.Delete(encFileName));
                         }
