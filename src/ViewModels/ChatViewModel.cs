@@ -245,9 +245,9 @@ namespace Cyvanix.Client.Win.ViewModels
                 if (result.HasValue && result.Value)
                 {
                     string decFileName = saveFileDialog.FileName;
-                    // The encrypted download is placed beside the chosen target as name + ".asc",
+                    // The encrypted download is placed in the temporary folder as name + ".asc",
                     // then decrypted into the target.
-                    string encFileName = saveFileDialog.FileName + ".asc";
+                    string encFileName = Path.Combine(Path.GetTempPath(), Path.GetFileName(decFileName) + ".asc");
                     Task.Factory.StartNew(() =>
                     {
                         ApiClient.Instance.DownloadFile(fileName, encFileName);
@@ -354,9 +354,9 @@ namespace Cyvanix.Client.Win.ViewModels
                 {
                     string fileName = openFileDialog.FileName;
                     string shortFileName = Path.GetFileName(openFileDialog.FileName);
-                    // The encrypted temporary copy is written beside the source file and removed
+                    // The encrypted temporary copy is written to the temporary folder and removed
                     // in the finally block.
-                    string encFileName = openFileDialog.FileName + ".asc";
+                    string encFileName = Path.Combine(Path.GetTempPath(), shortFileName + ".asc");
                     SendFileInProgress = true;
 
                     Task.Factory.StartNew(() =>
@@ -364,7 +364,7 @@ namespace Cyvanix.Client.Win.ViewModels
                         try
                         {
                             if (EncryptMessage)
-                                using (Stream encryptedStream = File.OpenWrite(encFileName))
+                                using (Stream encryptedStream = File.Create(encFileName))
                                 {
                                     PgpHelper.EncryptFile(encryptedStream, RecipientInfo.PublicKey, fileName, SymmetricKeyAlgorithmTag.Cast5, true, true); 
                                 }
