@@ -299,25 +299,6 @@ namespace Cyvanix.Client.Win.ViewModels
                         secretKeyRing = readSecretKeyRing;
                     }
 
-                    bool replaceWarning = false;
-                    // A stored secret key with the same ID is deleted so the imported one replaces
-                    // it. The warning is only shown; the import continues.
-                    foreach (PgpSecretKey secretKey in secretKeyRing.GetSecretKeys())
-                    {
-                        if (CyvanixKeyStore.Current.SecretKeyExists(secretKey.KeyId))
-                        {
-                            CyvanixKeyStore.Current.DeleteSecretKey(secretKey.KeyId);
-                            replaceWarning = true;
-                        }
-                    }
-                    if (replaceWarning)
-                        PopupManager.Main.Popup(
-                            "Secret key with the same ID already existed." + Environment.NewLine +
-                            "The key you imported overwritten the existing key.",
-                            5000,
-                            PopupImages.Exclamation,
-                            headerText: "Import warning");
-
                     // File.Create truncates, so the imported rings replace the local latest files
                     // whatever they held.
                     using (var fs = File.Create(PublicKeyFileName))
@@ -346,6 +327,27 @@ namespace Cyvanix.Client.Win.ViewModels
                     // files and the store hold the same armored data.
                     CyvanixKeyStore.Current.SavePublicKeyToStore(ApiClient.Instance.Auth.CyvanixId,
                                                              File.ReadAllText(PublicKeyFileName));
+
+                    bool replaceWarning = false;
+                    // A stored secret key with the same ID is deleted just before the imported
+                    // one is added, so it stays when an earlier step fails. The warning is only
+                    // shown; the import continues.
+                    foreach (PgpSecretKey secretKey in secretKeyRing.GetSecretKeys())
+                    {
+                        if (CyvanixKeyStore.Current.SecretKeyExists(secretKey.KeyId))
+                        {
+                            CyvanixKeyStore.Current.DeleteSecretKey(secretKey.KeyId);
+                            replaceWarning = true;
+                        }
+                    }
+                    if (replaceWarning)
+                        PopupManager.Main.Popup(
+                            "Secret key with the same ID already existed." + Environment.NewLine +
+                            "The key you imported overwritten the existing key.",
+                            5000,
+                            PopupImages.Exclamation,
+                            headerText: "Import warning");
+
                     CyvanixKeyStore.Current.AddSecretKeyToStore(File.ReadAllText(SecretKeyFileName));
                     CyvanixKeyStore.Initialize(ApiClient.Instance.Auth.CyvanixId);
 
