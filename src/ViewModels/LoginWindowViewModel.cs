@@ -122,7 +122,14 @@ namespace Cyvanix.Client.Win.ViewModels
 				// not wait.
 				if (!ApiClient.Instance.Auth.Initialized)
 					Application.Current.Dispatcher.BeginInvoke(() => { _view.SetUpFocus(); });
-			});
+			}).ContinueWith(t =>
+			{
+				// A failure inside the worker is shown, and the form is enabled again for a retry.
+				Logger.Log(t.Exception);
+				CustomMessageBox.Show("The login could not be completed.", "Login failed", MessageBoxButton.OK, MessageBoxImage.Hand);
+				ConnectInProgress = false;
+				Application.Current.Dispatcher.BeginInvoke(() => { _view.SetUpFocus(); });
+			}, TaskContinuationOptions.OnlyOnFaulted);
 		}
 
 		private RelayCommand _registerCommand;
