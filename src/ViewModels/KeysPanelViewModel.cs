@@ -516,6 +516,7 @@ namespace Cyvanix.Client.Win.ViewModels
             // changes and popups, runs off the UI thread.
             System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
+                PopupItem p = null;
                 try
                 {
                     try
@@ -529,7 +530,7 @@ namespace Cyvanix.Client.Win.ViewModels
                         });
 
                         Logger.Log("Generating new PGP keys for {0}", ApiClient.Instance.Auth.CyvanixId);
-                        var p = PopupManager.Main.Popup(
+                        p = PopupManager.Main.Popup(
                             "Please wait while Kript is generating new PGP key pair.", -1, PopupImages.Information,
                             headerText: "Generating keys");
 
@@ -537,7 +538,7 @@ namespace Cyvanix.Client.Win.ViewModels
                         // the upload and store steps below read it back from them.
                         PgpHelper.GenerateKeyForGPG(keyUserId,
                                                     password, SecretKeyFileName, PublicKeyFileName);
-                        // This popup is removed explicitly once generation returns.
+                        // This popup is removed explicitly once generation returns, or on failure.
                         PopupManager.Main.RemovePopup(p);
 
                         Logger.Log("Generated new PGP keys for {0}", ApiClient.Instance.Auth.CyvanixId);
@@ -574,6 +575,7 @@ namespace Cyvanix.Client.Win.ViewModels
                     {
                         Logger.Log("PGP keys generation failed.");
                         Logger.Log(ex);
+                        PopupManager.Main.RemovePopup(p);
                         PopupManager.Main.Popup(
                             "Could not generate the keys." + Environment.NewLine +
                             "Please see the log file for the details.",
