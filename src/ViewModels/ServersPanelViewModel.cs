@@ -260,8 +260,6 @@ namespace Cyvanix.Client.Win.ViewModels
                                                            Reconnect();
                                                    });
 
-            SetUpConnectionStateMonitor();
-
             // Generate the script files to be used when DNS Leak is enabled and disabled.
             Task.Factory.StartNew(() => VpnManager.Instance.GenerateDnsLeakScripts());
 
@@ -314,6 +312,10 @@ namespace Cyvanix.Client.Win.ViewModels
                                               XmppManager.Instance.Connection.Close();
                                       });
             };
+
+            // The monitor starts once the handlers above are subscribed, so a tunnel that is
+            // already connected at the first poll still runs them.
+            SetUpConnectionStateMonitor();
         }
     }
 }
