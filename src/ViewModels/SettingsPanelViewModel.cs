@@ -48,11 +48,13 @@ namespace Cyvanix.Client.Win.ViewModels
                     case "AutoStartApplication":
                         // This is the per-user Run key. The value name "Kript" must match in
                         // SetValue and DeleteValue, or the entry could not be removed later.
-                        var key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
-                        if (Settings.User.AutoStartApplication)
-                            key.SetValue("Kript", App.Current.ExeFileName);
-                        else
-                            key.DeleteValue("Kript");
+                        using (var key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true))
+                        {
+                            if (Settings.User.AutoStartApplication)
+                                key.SetValue("Kript", App.Current.ExeFileName);
+                            else
+                                key.DeleteValue("Kript");
+                        }
 
                         break;
                     case "SaveChatHistory":
