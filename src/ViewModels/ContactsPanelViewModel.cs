@@ -668,9 +668,9 @@ namespace Cyvanix.Client.Win.ViewModels
         {
             Helper.TryCatchWrap<CyvanixException>(() =>
             {
-                // The room name comes from the local time to the second, so two groups created
-                // within the same second get the same room JID. The resource is the own id.
-                var roomJid = new Jid(string.Format("room-{0:yyyyMMdd-HHmmss}",DateTime.Now), XmppManager.ConferenceXmppServer, ApiClient.Instance.Auth.CyvanixId);
+                // The room name comes from the local time to the millisecond, so two groups
+                // created in a row get different room JIDs. The resource is the own id.
+                var roomJid = new Jid(string.Format("room-{0:yyyyMMdd-HHmmss-fff}",DateTime.Now), XmppManager.ConferenceXmppServer, ApiClient.Instance.Auth.CyvanixId);
                 var civm = new ContactInfoViewModel
                 {
                     ContactJid = roomJid,

@@ -23,7 +23,7 @@ namespace Kript.Tests
 		{
 			ApiClient.Instance.Auth.CyvanixId = "40000001";
 			// ContactsPanelViewModel.CreateGroup's room and AddContactViewModel's contact.
-			var room = new Jid(string.Format("room-{0:yyyyMMdd-HHmmss}", DateTime.Now), XmppManager.ConferenceXmppServer, ApiClient.Instance.Auth.CyvanixId);
+			var room = new Jid(string.Format("room-{0:yyyyMMdd-HHmmss-fff}", DateTime.Now), XmppManager.ConferenceXmppServer, ApiClient.Instance.Auth.CyvanixId);
 			var contact = new Jid("40000002", XmppManager.XmppServer, "40000002");
 
 			Assert.True(room.IsGroup());
