@@ -10,7 +10,7 @@ using Xunit;
 namespace Kript.Tests
 {
 	/// <summary>
-	/// Chat history as ChatViewModel keeps it (AddMessage saves, ShowChatView reads back), after gaps.md C7.
+	/// Chat history as ChatViewModel keeps it (AddMessage saves, ShowChatView reads back).
 	/// </summary>
 	public class ChatHistoryTests : IDisposable
 	{
