@@ -20,14 +20,14 @@ namespace Cyvanix.Client.Win
         /// </summary>
         private bool GetBoolValue(string key)
         {
-            ArgumentChecker.NotWhitespace(ArgumentChecker.NotNull<string>(key, "[not specified]"), "[not specified]");
+            ArgumentChecker.NotWhitespace(ArgumentChecker.NotNull(key));
             return _args.Contains(key);
         }
 
         public CommandLineParameters(string[] args)
         {
             // Args must not be null; an empty array leaves every switch off.
-            ArgumentChecker.NotNull<string[]>(args, "[not specified]");
+            ArgumentChecker.NotNull(args);
             _args = args;
 
             DisableLogFile = GetBoolValue("--disable-log-file");

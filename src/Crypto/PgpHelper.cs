@@ -26,10 +26,10 @@ namespace Cyvanix.Client.Win.Crypto
         public static void GenerateKeyForGPG(string username, string password,
             string secretKeyFileName, string publicKeyFileName)
         {
-            username.NotNull("[not specified]").NotWhitespace("[not specified]");
-            password.NotNull("[not specified]").NotWhitespace("[not specified]");
-            secretKeyFileName.NotNull("[not specified]").NotWhitespace("[not specified]");
-            publicKeyFileName.NotNull("[not specified]").NotWhitespace("[not specified]");
+            username.NotNull().NotWhitespace();
+            password.NotNull().NotWhitespace();
+            secretKeyFileName.NotNull().NotWhitespace();
+            publicKeyFileName.NotNull().NotWhitespace();
 
             Helper.TryCatchWrap<CyvanixCryptoException>(() =>
             {
@@ -110,7 +110,7 @@ namespace Cyvanix.Client.Win.Crypto
         /// </summary>
         public static PgpPublicKey ReadPublicKey(string publicKeyFileName)
         {
-            publicKeyFileName.NotNull("[not specified]").NotWhitespace("[not specified]");
+            publicKeyFileName.NotNull().NotWhitespace();
 
             return Helper.TryCatchWrap<CyvanixCryptoException, PgpPublicKey>(() =>
             {
@@ -141,7 +141,7 @@ namespace Cyvanix.Client.Win.Crypto
         /// </summary>
         public static PgpPublicKeyRingBundle ReadPublicKeyRingBundle(string fileName)
         {
-            fileName.NotNull("[not specified]").NotEmpty("[not specified]");
+            fileName.NotNull().NotEmpty();
 
             return Helper.TryCatchWrap<CyvanixCryptoException, PgpPublicKeyRingBundle>(() =>
             {
@@ -160,8 +160,8 @@ namespace Cyvanix.Client.Win.Crypto
         /// </summary>
         public static PgpPrivateKey ReadPrivateKey(string secretKeyFileName, string password)
         {
-            secretKeyFileName.NotNull("[not specified]").NotWhitespace("[not specified]");
-            password.NotNull("[not specified]").NotWhitespace("[not specified]");
+            secretKeyFileName.NotNull().NotWhitespace();
+            password.NotNull().NotWhitespace();
 
             return Helper.TryCatchWrap<CyvanixCryptoException, PgpPrivateKey>(() =>
             {
@@ -195,7 +195,7 @@ namespace Cyvanix.Client.Win.Crypto
         /// </summary>
         public static PgpSecretKeyRingBundle ReadSecretKeyRingBundle(string secretKeyFileName)
         {
-            secretKeyFileName.NotNull("[not specified]").NotWhitespace("[not specified]");
+            secretKeyFileName.NotNull().NotWhitespace();
 
             return Helper.TryCatchWrap<CyvanixCryptoException, PgpSecretKeyRingBundle>(() =>
             {
@@ -264,8 +264,8 @@ namespace Cyvanix.Client.Win.Crypto
         /// </summary>
         public static byte[] Encrypt(byte[] clearData, PgpPublicKey encKey, string fileName, SymmetricKeyAlgorithmTag algorithm, bool armor, bool withIntegrityCheck)
         {
-            clearData.NotNull("[not specified]");
-            encKey.NotNull("[not specified]");
+            clearData.NotNull();
+            encKey.NotNull();
 
             return Helper.TryCatchWrap<CyvanixCryptoException, byte[]>(() =>
             {
@@ -278,8 +278,8 @@ namespace Cyvanix.Client.Win.Crypto
         /// </summary>
         public static byte[] Encrypt(byte[] clearData, PgpPublicKey[] encKeys, string fileName, SymmetricKeyAlgorithmTag algorithm, bool armor, bool withIntegrityCheck)
         {
-            clearData.NotNull("[not specified]");
-            encKeys.NotNull("[not specified]");
+            clearData.NotNull();
+            encKeys.NotNull();
 
             return Helper.TryCatchWrap<CyvanixCryptoException, byte[]>(() =>
             {
@@ -314,8 +314,8 @@ namespace Cyvanix.Client.Win.Crypto
 
         private static byte[] Compress(byte[] clearData, string fileName, CompressionAlgorithmTag algorithm)
         {
-            clearData.NotNull("[not specified]");
-            fileName.NotNull("[not specified]").NotWhitespace("[not specified]");
+            clearData.NotNull();
+            fileName.NotNull().NotWhitespace();
 
             return Helper.TryCatchWrap<CyvanixCryptoException, byte[]>(() =>
             {
@@ -348,7 +348,7 @@ namespace Cyvanix.Client.Win.Crypto
         /// </summary>
         public static PgpPublicKeyEncryptedData GetPgpPublicKeyEncryptedData(byte[] encrypted, long? desiredKeyId = null)
         {
-            encrypted.NotNull("[not specified]");
+            encrypted.NotNull();
 
             return Helper.TryCatchWrap<CyvanixCryptoException, PgpPublicKeyEncryptedData>(() =>
             {
@@ -361,7 +361,7 @@ namespace Cyvanix.Client.Win.Crypto
         /// </summary>
         public static PgpPublicKeyEncryptedData GetPgpPublicKeyEncryptedData(string armoredMessage, long? desiredKeyId = null)
         {
-            armoredMessage.NotNull("[not specified]").NotWhitespace("[not specified]");
+            armoredMessage.NotNull().NotWhitespace();
 
             return Helper.TryCatchWrap<CyvanixCryptoException, PgpPublicKeyEncryptedData>(() =>
             {
@@ -374,7 +374,7 @@ namespace Cyvanix.Client.Win.Crypto
         /// </summary>
         public static PgpPublicKeyEncryptedData GetPgpPublicKeyEncryptedData(Stream inputStream, long? desiredKeyId = null)
         {
-            inputStream.NotNull("[not specified]");
+            inputStream.NotNull();
 
             return Helper.TryCatchWrap<CyvanixCryptoException, PgpPublicKeyEncryptedData>(() =>
             {
@@ -408,8 +408,8 @@ namespace Cyvanix.Client.Win.Crypto
         /// </summary>
         public static byte[] Decrypt(byte[] encrypted, PgpPrivateKey privateKey)
         {
-            encrypted.NotNull("[not specified]");
-            privateKey.NotNull("[not specified]");
+            encrypted.NotNull();
+            privateKey.NotNull();
 
             return Helper.TryCatchWrap<CyvanixCryptoException, byte[]>(() =>
             {
@@ -442,9 +442,9 @@ namespace Cyvanix.Client.Win.Crypto
         /// </summary>
         public static byte[] Decrypt(byte[] encrypted, PgpSecretKeyRingBundle secretKeyRingBundle, string password)
         {
-            encrypted.NotNull("[not specified]");
-            secretKeyRingBundle.NotNull("[not specified]");
-            password.NotNull("[not specified]");
+            encrypted.NotNull();
+            secretKeyRingBundle.NotNull();
+            password.NotNull();
 
             return Helper.TryCatchWrap<CyvanixCryptoException, byte[]>(() =>
             {
@@ -463,9 +463,9 @@ namespace Cyvanix.Client.Win.Crypto
         /// </summary>
         public static void EncryptFile(Stream outputStream, PgpPublicKey[] encKeys, string fileName, SymmetricKeyAlgorithmTag algorithm, bool armor, bool withIntegrityCheck)
         {
-            outputStream.NotNull("[not specified]");
-            encKeys.NotNull("[not specified]");
-            fileName.NotNull("[not specified]").NotWhitespace("[not specified]");
+            outputStream.NotNull();
+            encKeys.NotNull();
+            fileName.NotNull().NotWhitespace();
 
             Helper.TryCatchWrap<CyvanixCryptoException>(() =>
             {
@@ -496,9 +496,9 @@ namespace Cyvanix.Client.Win.Crypto
         /// </summary>
         public static void EncryptFile(Stream outputStream, PgpPublicKey encKey, string fileName, SymmetricKeyAlgorithmTag algorithm, bool armor, bool withIntegrityCheck)
         {
-            outputStream.NotNull("[not specified]");
-            encKey.NotNull("[not specified]");
-            fileName.NotNull("[not specified]").NotWhitespace("[not specified]");
+            outputStream.NotNull();
+            encKey.NotNull();
+            fileName.NotNull().NotWhitespace();
 
             Helper.TryCatchWrap<CyvanixCryptoException>(() =>
             {
@@ -511,8 +511,8 @@ namespace Cyvanix.Client.Win.Crypto
         /// </summary>
         public static string DecryptFile(Stream inputStream, string decryptedFilePath, PgpPrivateKey privateKey)
         {
-            inputStream.NotNull("[not specified]");
-            privateKey.NotNull("[not specified]");
+            inputStream.NotNull();
+            privateKey.NotNull();
 
             return Helper.TryCatchWrap<CyvanixCryptoException, string>(() =>
             {
@@ -569,9 +569,9 @@ namespace Cyvanix.Client.Win.Crypto
         /// </summary>
         public static string DecryptFile(Stream inputStream, string decryptedFilePath, PgpSecretKeyRingBundle secretKeyRingBundle, string password)
         {
-            inputStream.NotNull("[not specified]");
-            secretKeyRingBundle.NotNull("[not specified]");
-            password.NotNull("[not specified]");
+            inputStream.NotNull();
+            secretKeyRingBundle.NotNull();
+            password.NotNull();
 
             return Helper.TryCatchWrap<CyvanixCryptoException, string>(() =>
             {

@@ -233,7 +233,7 @@ namespace Cyvanix.Client.Win.ViewModels
             Helper.TryCatchWrap<CyvanixException>(() =>
             {
                 // Null or blank names are rejected with "[not specified]" as the reported name.
-                ArgumentChecker.NotWhitespace(ArgumentChecker.NotNull(fileName, "[not specified]"), "[not specified]");
+                ArgumentChecker.NotWhitespace(ArgumentChecker.NotNull(fileName));
 
                 SaveFileDialog saveFileDialog = new SaveFileDialog();
                 saveFileDialog.RestoreDirectory = true;

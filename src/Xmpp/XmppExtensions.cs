@@ -8,7 +8,7 @@ namespace Cyvanix.Client.Win.Xmpp
   {
     public static Jid ToNicknameResource(this Jid jid)
     {
-      ArgumentChecker.NotNull(jid, "[not specified]");
+      ArgumentChecker.NotNull(jid);
 
       // Rooms use the signed-in user's CyvanixId as the nickname, and direct chats reuse the
       // contact's user part.
@@ -19,13 +19,13 @@ namespace Cyvanix.Client.Win.Xmpp
 
     public static Jid ToEmptyResource(this Jid jid)
     {
-      ArgumentChecker.NotNull(jid, "[not specified]");
+      ArgumentChecker.NotNull(jid);
       return new Jid(jid.Bare);
     }
 
     public static bool IsGroup(this Jid jid)
     {
-      ArgumentChecker.NotNull(jid, "[not specified]");
+      ArgumentChecker.NotNull(jid);
       return jid.Server.Equals(XmppManager.ConferenceXmppServer, StringComparison.InvariantCultureIgnoreCase);
     }
 
