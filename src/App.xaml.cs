@@ -163,7 +163,7 @@ namespace Cyvanix.Client.Win
 			// This event can be raised on the finalizer thread, so the clipboard and popup work is
 			// sent to the UI dispatcher.
 			if (Current != null)
-				Current.Dispatcher.Invoke(new Action(() =>
+				Current.Dispatcher.Invoke(() =>
 				{
 					var exception = e.Exception;
 					Logger.Log((Exception)exception);
@@ -178,7 +178,7 @@ namespace Cyvanix.Client.Win
 					Helper.TryCatchIgnore(() =>
 						PopupManager.Main.Popup(message + Environment.NewLine + "The above message is copied to the clipboard",
 							10000, PopupImages.Error, null, false, true, "Thread exception", 0.6));
-				}));
+				});
 		}
 
 		private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
@@ -190,12 +190,12 @@ namespace Cyvanix.Client.Win
 
 			var message = exception.Message + Environment.NewLine + exception.StackTrace;
 			// Clipboard access needs the UI thread, and this handler can run on any thread.
-			Current.Dispatcher.Invoke(new Action(() => Clipboard.SetText(message)));
+			Current.Dispatcher.Invoke(() => Clipboard.SetText(message));
 
 			CustomMessageBox.Show(message + Environment.NewLine + Environment.NewLine + "The above message is copied to the clipboard",
 				"Failure", MessageBoxButton.OK, MessageBoxImage.Hand);
 
-			Current.Dispatcher.Invoke(new Action(() => Shutdown(1)));
+			Current.Dispatcher.Invoke(() => Shutdown(1));
 		}
 
 		private void Current_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
@@ -204,7 +204,7 @@ namespace Cyvanix.Client.Win
 			Logger.Log(e.Exception);
 
 			var message = e.Exception.Message + Environment.NewLine + e.Exception.StackTrace;
-			Current.Dispatcher.Invoke(new Action(() => Clipboard.SetText(message)));
+			Current.Dispatcher.Invoke(() => Clipboard.SetText(message));
 
 			CustomMessageBox.Show(message + Environment.NewLine + Environment.NewLine + "The above message is copied to the clipboard",
 				"Failure", MessageBoxButton.OK, MessageBoxImage.Hand);

@@ -390,10 +390,7 @@ namespace Cyvanix.Client.Win.Controls
             if (Dispatcher == null)
                 return;
 
-            // The cast gives the lambda a delegate type. The assignment returns the new
-            // Visibility.
-            Dispatcher.Invoke((Func<Visibility>) 
-                (() => PopupsCanvas.Visibility = Visibility.Hidden));
+            Dispatcher.Invoke(() => PopupsCanvas.Visibility = Visibility.Hidden);
         }
 
         public void RestorePopups()
@@ -401,8 +398,7 @@ namespace Cyvanix.Client.Win.Controls
             if (Dispatcher == null)
                 return;
             
-            Dispatcher.Invoke((Func<Visibility>)
-                (() => PopupsCanvas.Visibility = Visibility.Visible));
+            Dispatcher.Invoke(() => PopupsCanvas.Visibility = Visibility.Visible);
         }
 
         /// <summary>

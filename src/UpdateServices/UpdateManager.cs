@@ -127,9 +127,9 @@ namespace Cyvanix.Client.Win.UpdateServices
                 updateProcess.StartInfo.Verb = "runas";
                 updateProcess.StartInfo.Arguments = @"/SILENT /NOCANCEL";
                 updateProcess.Start();
-                App.Current.Dispatcher.BeginInvoke((Action) (() => {
+                App.Current.Dispatcher.BeginInvoke(() => {
                     App.Current.Shutdown(0);
-                }));
+                });
             });
         }
         public void InitializeUpdatesAutoCheck()

@@ -43,11 +43,11 @@ namespace Cyvanix.Client.Win.ViewModels
                 // count. The taskbar overlay is updated later on the UI thread, and null text
                 // clears it.
                 _unreadDialogs = (value > 0) ? value : 0;
-                Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                Application.Current.Dispatcher.BeginInvoke(() =>
                 {
                     if (UnreadDialogs == 0) ((MainWindow) App.Current.MainWindow).SetTaskbarOverlayText(null);
                     else ((MainWindow) App.Current.MainWindow).SetTaskbarOverlayText(UnreadDialogs.ToString());
-                }));
+                });
                 OnPropertyChanged(() => UnreadDialogs);
             }
         }
@@ -94,7 +94,7 @@ namespace Cyvanix.Client.Win.ViewModels
             // Invoke is synchronous, so the caller waits until the bound collection has changed on
             // the UI thread. The frame is captured before the hop so that logging names the
             // original caller.
-            Application.Current.Dispatcher.Invoke((Action) (() => Helper.TryCatchWrap<CyvanixException>(() =>
+            Application.Current.Dispatcher.Invoke(() => Helper.TryCatchWrap<CyvanixException>(() =>
             {
                 // There is one entry per bare JID. The existing object is updated in place so that
                 // bindings to it stay valid, and a new entry is added only when no match exists.
@@ -109,13 +109,13 @@ namespace Cyvanix.Client.Win.ViewModels
                     collection.Add(info);
                     info.ApplyGroupSpecialValues();
                 }
-            }, callingFrame)));
+            }, callingFrame));
         }
 
         public void ReorderContacts()
         {
             var callingFrame = Logger.GetStackFrame(1);
-            Application.Current.Dispatcher.Invoke((Action) (() => Helper.TryCatchLog(() =>
+            Application.Current.Dispatcher.Invoke(() => Helper.TryCatchLog(() =>
             {
                 // The entries are copied into a list before Clear, because the lazy Where queries
                 // would otherwise read the collection after it is emptied.
@@ -132,20 +132,20 @@ namespace Cyvanix.Client.Win.ViewModels
                 Contacts.Clear();
                 foreach (var ci in sortedContacts)
                     Contacts.Add(ci);
-            }, callingFrame)));
+            }, callingFrame));
         }
 
         public void RemoveContactInfo(ObservableCollection<ContactInfoViewModel> collection, String bareJid)
         {
             var callingFrame = Logger.GetStackFrame(1);
-            Application.Current.Dispatcher.Invoke((Action) (() => Helper.TryCatchWrap<CyvanixException>(() =>
+            Application.Current.Dispatcher.Invoke(() => Helper.TryCatchWrap<CyvanixException>(() =>
             {
                 var contactInfo = FindContactInfo(collection, bareJid);
                 if (contactInfo != null)
                 {
                     collection.Remove(contactInfo);
                 }
-            })));
+            }));
         }
 
         public ContactInfoViewModel FindContactInfo(ObservableCollection<ContactInfoViewModel> collection, String bareJid)
@@ -308,7 +308,7 @@ namespace Cyvanix.Client.Win.ViewModels
                     // The lock keeps one ChatViewModel per bare JID across threads. The whole
                     // get-or-create runs on the UI thread, where the other users of the lock run,
                     // so this thread never holds the lock while it waits for the UI thread.
-                    Application.Current.Dispatcher.Invoke((Action) (() =>
+                    Application.Current.Dispatcher.Invoke(() =>
                     {
                         lock (_chatsSync)
                         {
@@ -336,7 +336,7 @@ namespace Cyvanix.Client.Win.ViewModels
                                 _chats.Add(message.From.Bare, chatViewModel);
                             }
                         }
-                    }));
+                    });
 
                     chatViewModel.ShowChatView(false);
                     // Decryption has its own catch. A failure leaves the body as received, and the
@@ -444,7 +444,7 @@ namespace Cyvanix.Client.Win.ViewModels
                 // After the reset no more presence will arrive, so every contact and pending
                 // request is shown as offline.
                 XmppManager.Instance.Reset();
-                Application.Current.Dispatcher.BeginInvoke((Action) (() =>
+                Application.Current.Dispatcher.BeginInvoke(() =>
                 {
                     foreach (var contact in _contacts)
                     {
@@ -454,7 +454,7 @@ namespace Cyvanix.Client.Win.ViewModels
                     {
                         contactSubscribe.ContactState = ContactState.Offline;
                     }
-                }));
+                });
             });
         }
         
@@ -497,7 +497,7 @@ namespace Cyvanix.Client.Win.ViewModels
                         var delete = false;
                         // The prompt runs on the UI thread. Because Invoke is synchronous, delete
                         // holds the result when it is read below.
-                        Application.Current.Dispatcher.Invoke(new System.Action(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             var doNotDisplayPopup = FindContactInfo(rosterItem.Jid.Bare);
                             delete = doNotDisplayPopup != null;
@@ -508,7 +508,7 @@ namespace Cyvanix.Client.Win.ViewModels
                                 delete =
                                     CustomMessageBox.Show(String.Format("The contact {0} removed you from his contact list." + Environment.NewLine +
                                         "Do you wish to delete this contact from your contact list also?", rosterItem.Jid), "Contact removed.", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
-                        }));
+                        });
                         if (delete)
                         {
                             xmpp.RosterManager.RemoveRosterItem(rosterItem.Jid);
@@ -598,7 +598,7 @@ namespace Cyvanix.Client.Win.ViewModels
                 var viewModel = new AddContactViewModel { ContactsPanelViewModel = this };
                 var win = new AddContactWindow { DataContext = viewModel, Owner = Application.Current.MainWindow };
                 // The close is queued so that it runs after the view model's handler returns.
-                viewModel.ClosingRequest += (a, __) => Application.Current.Dispatcher.BeginInvoke(new Action(win.Close));
+                viewModel.ClosingRequest += (a, __) => Application.Current.Dispatcher.BeginInvoke(win.Close);
                 win.ShowDialog();
             });
         }
@@ -711,7 +711,7 @@ namespace Cyvanix.Client.Win.ViewModels
                     }
                     else
                     {
-                        Application.Current.Dispatcher.Invoke((Action)(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             chatViewModel = new ChatViewModel
                             {
@@ -720,7 +720,7 @@ namespace Cyvanix.Client.Win.ViewModels
                                 Messages = new ObservableCollection<ChatMessage>()
                             };
                             chatViewModel.RecipientInfo.ChatViewModel = chatViewModel;
-                        }));
+                        });
                         _chats.Add(civm.ContactJid.Bare, chatViewModel);
                     }
                 }
@@ -751,7 +751,7 @@ namespace Cyvanix.Client.Win.ViewModels
                     }
                     else
                     {
-                        Application.Current.Dispatcher.Invoke((Action)(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             chatViewModel = new ChatViewModel
                             {
@@ -760,7 +760,7 @@ namespace Cyvanix.Client.Win.ViewModels
                                 Messages = new ObservableCollection<ChatMessage>()
                             };
                             chatViewModel.RecipientInfo.ChatViewModel = chatViewModel;
-                        }));
+                        });
                         _chats.Add(civm.ContactJid.Bare, chatViewModel);
                     }
                 }

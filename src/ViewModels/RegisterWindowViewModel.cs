@@ -170,7 +170,7 @@ namespace Cyvanix.Client.Win.ViewModels
 
                         // Runs on the UI thread. The new window becomes MainWindow before the old
                         // one closes, so MainWindow never points to a closed window.
-                        Application.Current.Dispatcher.Invoke(new Action(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             Window previousMainWindow = Application.Current.MainWindow;
                             Application.Current.MainWindow = new MainWindow();
@@ -178,7 +178,7 @@ namespace Cyvanix.Client.Win.ViewModels
                             previousMainWindow.Close();
                             Application.Current.MainWindow.Show();
                             Sounds.SoundNotification.Instance.LoggedIn();
-                        }));
+                        });
                     }
                     else
                     {
