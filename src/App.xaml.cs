@@ -166,7 +166,7 @@ namespace Cyvanix.Client.Win
 				Current.Dispatcher.Invoke(() =>
 				{
 					var exception = e.Exception;
-					Logger.Log((Exception)exception);
+					Logger.Log(exception);
 
 					foreach (var innerException in exception.InnerExceptions)
 						Logger.Log(innerException);

@@ -375,7 +375,7 @@ namespace Cyvanix.Client.Win.ViewModels
                 // The invite is expected as the first child of the message's first child. A
                 // missing child throws and is caught, and any other element type fails the cast,
                 // so both cases yield null.
-                return ((Element)message).FirstChild.FirstChild as Invite;
+                return message.FirstChild.FirstChild as Invite;
             }
             catch 
             {
