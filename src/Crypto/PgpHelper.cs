@@ -203,9 +203,7 @@ namespace Cyvanix.Client.Win.Crypto
                 {
                     using (var stream = PgpUtilities.GetDecoderStream(inputStream))
                     {
-                        var pgpSec = new PgpSecretKeyRingBundle(stream);
-
-                        return pgpSec;
+                        return new PgpSecretKeyRingBundle(stream);
                     }
                 }
             });
@@ -337,9 +335,7 @@ namespace Cyvanix.Client.Win.Crypto
 
                 cComData.Close();
 
-                var compressedData = outputStream.ToArray();
-
-                return compressedData;
+                return outputStream.ToArray();
             });
         }
 
@@ -388,8 +384,7 @@ namespace Cyvanix.Client.Win.Crypto
 
                 if (!desiredKeyId.HasValue)
                 {
-                    k = (PgpPublicKeyEncryptedData)encryptedDataList[0];
-                    return k;
+                    return (PgpPublicKeyEncryptedData)encryptedDataList[0];
                 }
 
                 foreach (var obj in encryptedDataList.GetEncryptedDataObjects())

@@ -190,7 +190,7 @@ namespace Cyvanix.Client.Win.UpdateServices
                             Percentage = 0
                         };
 
-                        bool installNow = default(bool);
+                        bool installNow = false;
                         {
                             if (PopupManager.Main != null)
                             {

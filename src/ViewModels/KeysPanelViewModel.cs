@@ -292,11 +292,8 @@ namespace Cyvanix.Client.Win.ViewModels
                     {
                         // The public ring is read first and the secret ring second from the same
                         // decoder stream, matching the order ExportKeyPairToFile writes them in.
-                        var readPublicKeyRing = new PgpPublicKeyRing(inputStream);
-                        var readSecretKeyRing = new PgpSecretKeyRing(inputStream);
-
-                        publicKeyRing = readPublicKeyRing;
-                        secretKeyRing = readSecretKeyRing;
+                        publicKeyRing = new PgpPublicKeyRing(inputStream);
+                        secretKeyRing = new PgpSecretKeyRing(inputStream);
                     }
 
                     // File.Create truncates, so the imported rings replace the local latest files
