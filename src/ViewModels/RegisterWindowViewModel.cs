@@ -161,10 +161,10 @@ namespace Cyvanix.Client.Win.ViewModels
 
                         // If this fails, CyvanixId keeps its earlier value and the settings below
                         // are still loaded with it.
-                        var resp1 = ApiClient.Instance.LoadCyvanixId();
+                        var cyvanixIdResponse = ApiClient.Instance.LoadCyvanixId();
 
-                        if (resp1.Succeed)
-                            ApiClient.Instance.Auth.CyvanixId = resp1.data;
+                        if (cyvanixIdResponse.Succeed)
+                            ApiClient.Instance.Auth.CyvanixId = cyvanixIdResponse.data;
 
                         Settings.LoadUserSettings(ApiClient.Instance.Auth.CyvanixId);
 
