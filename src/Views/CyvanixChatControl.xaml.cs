@@ -69,29 +69,29 @@ namespace Cyvanix.Client.Win.Views
             // Only data in the "civm" format is accepted; other drops are ignored.
             if (e.Data.GetDataPresent("civm"))
             {
-                var drugContact = e.Data.GetData("civm") as ContactInfoViewModel;
-                if (drugContact != null)
+                var draggedContact = e.Data.GetData("civm") as ContactInfoViewModel;
+                if (draggedContact != null)
                 {
                     // Members are matched on the bare JID, ignoring case, so a contact already in
                     // the group is not added twice.
-                    bool drugContactIsInGroup = ViewModel.RecipientInfo.GroupMembers.Any(gm => gm.ContactJid.Bare.Equals(drugContact.ContactJid.Bare, StringComparison.InvariantCultureIgnoreCase));
+                    bool draggedContactIsInGroup = ViewModel.RecipientInfo.GroupMembers.Any(gm => gm.ContactJid.Bare.Equals(draggedContact.ContactJid.Bare, StringComparison.InvariantCultureIgnoreCase));
 
-                    if (drugContactIsInGroup)
+                    if (draggedContactIsInGroup)
                     {                        
-                        PopupManager.Chat.Popup(string.Format("The contact '{0}' is already in '{1}'.", drugContact.DisplayName, ViewModel.RecipientInfo.ContactJid.User), 5000, PopupImages.Error, headerText: "Can not add", opacity: 0.95);                           
+                        PopupManager.Chat.Popup(string.Format("The contact '{0}' is already in '{1}'.", draggedContact.DisplayName, ViewModel.RecipientInfo.ContactJid.User), 5000, PopupImages.Error, headerText: "Can not add", opacity: 0.95);                           
                         return;
                     }
-                    else if (drugContact.IsGroup)
+                    else if (draggedContact.IsGroup)
                     {
-                        PopupManager.Chat.Popup(string.Format("The contact '{0}' is a group." + Environment.NewLine + "We really don't like if you are going to add a group into a group :)", drugContact.DisplayName), 5000, PopupImages.Error, headerText: "Cannot add", opacity: 0.95);                          
+                        PopupManager.Chat.Popup(string.Format("The contact '{0}' is a group." + Environment.NewLine + "We really don't like if you are going to add a group into a group :)", draggedContact.DisplayName), 5000, PopupImages.Error, headerText: "Cannot add", opacity: 0.95);                          
                         return;
                     }
 
                     // The member is added to the local list before the grant and invite are sent.
-                    ViewModel.RecipientInfo.GroupMembers.Add(drugContact);
-                    XmppManager.Instance.MucManager.GrantMembership(ViewModel.RecipientInfo.ContactJid.ToNicknameResource(), drugContact.ContactJid.ToNicknameResource());
-                    XmppManager.Instance.MucManager.Invite(drugContact.ContactJid.ToNicknameResource(), ViewModel.RecipientInfo.ContactJid.ToNicknameResource());
-                    PopupManager.Chat.Popup(string.Format("You have just invited '{0}' to '{1}'.", drugContact.DisplayName, ViewModel.RecipientInfo.ContactJid.User), 5000, PopupImages.Information, headerText: "Invitation sent", opacity: 0.95);
+                    ViewModel.RecipientInfo.GroupMembers.Add(draggedContact);
+                    XmppManager.Instance.MucManager.GrantMembership(ViewModel.RecipientInfo.ContactJid.ToNicknameResource(), draggedContact.ContactJid.ToNicknameResource());
+                    XmppManager.Instance.MucManager.Invite(draggedContact.ContactJid.ToNicknameResource(), ViewModel.RecipientInfo.ContactJid.ToNicknameResource());
+                    PopupManager.Chat.Popup(string.Format("You have just invited '{0}' to '{1}'.", draggedContact.DisplayName, ViewModel.RecipientInfo.ContactJid.User), 5000, PopupImages.Information, headerText: "Invitation sent", opacity: 0.95);
                 }
             }
         }
