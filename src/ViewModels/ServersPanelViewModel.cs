@@ -62,7 +62,7 @@ namespace Cyvanix.Client.Win.ViewModels
                         OnVpnConnected();
 
                     if (_connectionState == VpnConnectionState.Disconnected)
-                        OnVpnDicsonnected();
+                        OnVpnDisconnected();
 
                     OnPropertyChanged(() => ConnectionState);
                 }
@@ -145,7 +145,7 @@ namespace Cyvanix.Client.Win.ViewModels
 
         public event EventHandler VpnDisconnected;
 
-        protected virtual void OnVpnDicsonnected()
+        protected virtual void OnVpnDisconnected()
         {
             EventHandler handler = VpnDisconnected;
 
