@@ -38,9 +38,9 @@ namespace Cyvanix.Client.Win.Views
         {
             // With response_type=token the token comes back in the redirect's URL fragment, which
             // is why Navigated inspects Uri.Fragment.
-            string strRequsetUrl = string.Format(@"https://www.facebook.com/dialog/oauth?client_id={0}&scope=xmpp_login&redirect_uri=http://www.facebook.com/connect/login_success.html&response_type=token", ApplicationId);
+            string requestUrl = string.Format(@"https://www.facebook.com/dialog/oauth?client_id={0}&scope=xmpp_login&redirect_uri=http://www.facebook.com/connect/login_success.html&response_type=token", ApplicationId);
             this.webBrowser.Navigated += new System.Windows.Navigation.NavigatedEventHandler(webBrowser_Navigated);
-            this.webBrowser.Navigate(strRequsetUrl);
+            this.webBrowser.Navigate(requestUrl);
         }
 
         void webBrowser_Navigated(object sender, System.Windows.Navigation.NavigationEventArgs e)
