@@ -499,12 +499,12 @@ namespace Cyvanix.Client.Win.ViewModels
                         // holds the result when it is read below.
                         Application.Current.Dispatcher.Invoke(() =>
                         {
-                            var doNotDisplayPopup = FindContactInfo(rosterItem.Jid.Bare);
-                            delete = doNotDisplayPopup != null;
+                            var existingContact = FindContactInfo(rosterItem.Jid.Bare);
+                            delete = existingContact != null;
                             // A JID not in either list is never deleted. A contact the user
                             // deleted is dropped without asking, because RemoveAndUnsubscribe set
                             // the flag. Otherwise the user decides.
-                            if (delete && !doNotDisplayPopup.IsManuallyDeleted)
+                            if (delete && !existingContact.IsManuallyDeleted)
                                 delete =
                                     CustomMessageBox.Show(String.Format("The contact {0} removed you from his contact list." + Environment.NewLine +
                                         "Do you wish to delete this contact from your contact list also?", rosterItem.Jid), "Contact removed.", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
