@@ -38,23 +38,23 @@ namespace Cyvanix.Client.Win.Crypto
                                 new SecureRandom(), 2048, 8));
 
                 // Create the master (signing) key.
-                var keyEncryptionGenerator = new PgpSignatureSubpacketGenerator();
-                keyEncryptionGenerator.SetKeyFlags(false, (int)(PgpKeyFlags.CanSign | PgpKeyFlags.CanCertify));
-                keyEncryptionGenerator.SetPreferredSymmetricAlgorithms(false, new[]
+                var masterKeySubpacketGenerator = new PgpSignatureSubpacketGenerator();
+                masterKeySubpacketGenerator.SetKeyFlags(false, (int)(PgpKeyFlags.CanSign | PgpKeyFlags.CanCertify));
+                masterKeySubpacketGenerator.SetPreferredSymmetricAlgorithms(false, new[]
             {
                 (int) SymmetricKeyAlgorithmTag.Aes256,
                 (int) SymmetricKeyAlgorithmTag.Aes192,
                 (int) SymmetricKeyAlgorithmTag.Aes128,
                 (int) SymmetricKeyAlgorithmTag.Cast5
             });
-                keyEncryptionGenerator.SetPreferredHashAlgorithms(false, new[]
+                masterKeySubpacketGenerator.SetPreferredHashAlgorithms(false, new[]
             {
                 (int) HashAlgorithmTag.Sha512,
                 (int) HashAlgorithmTag.Sha384,
                 (int) HashAlgorithmTag.Sha256,
                 (int) HashAlgorithmTag.Sha224
             });
-                keyEncryptionGenerator.SetPreferredCompressionAlgorithms(false, new[]
+                masterKeySubpacketGenerator.SetPreferredCompressionAlgorithms(false, new[]
             {
                 (int) CompressionAlgorithmTag.ZLib,
                 (int) CompressionAlgorithmTag.BZip2,
@@ -63,8 +63,8 @@ namespace Cyvanix.Client.Win.Crypto
             });
 
                 // Create the encrypted part key.
-                var encryptedSigningKeyGenerator = new PgpSignatureSubpacketGenerator();
-                encryptedSigningKeyGenerator.SetKeyFlags(false, (int)(PgpKeyFlags.CanEncryptCommunications | PgpKeyFlags.CanEncryptStorage));
+                var encryptionKeySubpacketGenerator = new PgpSignatureSubpacketGenerator();
+                encryptionKeySubpacketGenerator.SetKeyFlags(false, (int)(PgpKeyFlags.CanEncryptCommunications | PgpKeyFlags.CanEncryptStorage));
 
                 var utcDateTime = DateTime.UtcNow;
 
@@ -78,11 +78,11 @@ namespace Cyvanix.Client.Win.Crypto
                     SymmetricKeyAlgorithmTag.Aes256,
                     password.ToCharArray(),
                     true,
-                    keyEncryptionGenerator.Generate(),
+                    masterKeySubpacketGenerator.Generate(),
                     null,
                     new SecureRandom());
 
-                secretKeyRingGenerator.AddSubKey(encKp, encryptedSigningKeyGenerator.Generate(), null);
+                secretKeyRingGenerator.AddSubKey(encKp, encryptionKeySubpacketGenerator.Generate(), null);
 
                 var publicKeyRing = secretKeyRingGenerator.GeneratePublicKeyRing();
                 var secretKeyRing = secretKeyRingGenerator.GenerateSecretKeyRing();
