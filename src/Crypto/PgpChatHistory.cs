@@ -94,9 +94,9 @@ namespace Cyvanix.Client.Win.Crypto
                         else
                             pk = CyvanixKeyStore.Current.GetPrivateKey(pubEncData.KeyId);
                         
-                        byte[] encryptedDataBytes = PgpHelper.Decrypt(bytes, pk);
+                        byte[] decryptedDataBytes = PgpHelper.Decrypt(bytes, pk);
 
-                        res = Convert.ToBase64String(encryptedDataBytes);
+                        res = Convert.ToBase64String(decryptedDataBytes);
                     }
                 });
 
